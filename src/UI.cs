@@ -9,37 +9,6 @@ using UnityEngine.UI;
 
 namespace RenneVio;
 
-/// <summary>
-/// One-use pass for a button sound, tied to one button, one effect prefab and the frame it was
-/// issued in.
-/// </summary>
-internal sealed class TabAudioTicket
-{
-    private readonly ButtonSfx button;
-    private readonly GameObject prefab;
-    private readonly int frame;
-    private bool consumed;
-
-    internal TabAudioTicket(ButtonSfx button, GameObject prefab, int frame)
-    {
-        this.button = button;
-        this.prefab = prefab;
-        this.frame = frame;
-    }
-
-    /// <summary>
-    /// Returns true at most once, and only in the issuing frame for the same button and prefab
-    /// instances, compared by reference.
-    /// </summary>
-    internal bool Consume(ButtonSfx source, GameObject effect, int currentFrame)
-    {
-        if (consumed || frame != currentFrame || !ReferenceEquals(button, source) || !ReferenceEquals(prefab, effect))
-            return false;
-        consumed = true;
-        return true;
-    }
-}
-
 internal static class TeleportEverythingPatch
 {
     internal const string Guid = "odinplus.TeleportEverything";
@@ -60,10 +29,11 @@ internal static class TeleportEverythingPatch
             CompatibilityInstaller.Info("UI.TeleportEverything: client-only; inactive on dedicated server.");
             return;
         }
-        Guard.Build(assembly, "7E4B67FAEC0A475312745B3ED06FD7754C14AAC4D6BCECFE56FD93E439DE605B");
+        Guard.Build(assembly, ExpectedBuilds.TeleportEverything);
         Guard.Build(typeof(Player).Assembly,
             "25A0A107DCE4D834C44C2B72D0EAFD5CB7793933BDA81816ACCFA1EA9543DACE",
-            "94998885B103D6E5F5480123EAEE0A093E82AF2DDEEEE37536C15BF555F24F3A");
+            "94998885B103D6E5F5480123EAEE0A093E82AF2DDEEEE37536C15BF555F24F3A",
+            "9F959C0396EC4240D47FCBE5D0D062C428CC627244506DB5EA567F9D77B2B769");
         // Binding with no target object means the getter must be static; an instance getter would
         // make CreateDelegate throw.
         panelOpen = (Func<bool>)Delegate.CreateDelegate(typeof(Func<bool>),
@@ -74,7 +44,7 @@ internal static class TeleportEverythingPatch
         // Set only after the patch is in place, so Verify has nothing to check if an earlier step
         // returned or threw.
         pending = true;
-        CompatibilityInstaller.Info("UI.TeleportEverything: 3.0.9 build verified; awaiting Player input hook verification.");
+        CompatibilityInstaller.Info("UI.TeleportEverything: " + assembly.GetName().Version.ToString(3) + " build verified; awaiting Player input hook verification.");
     }
 
     internal static void Verify()
