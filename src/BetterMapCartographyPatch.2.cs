@@ -7,6 +7,10 @@ namespace RenneVio
     internal static class BetterMapCartographyPatch
     {
         internal const string Owner = "RenneVio.Map.Cartography";
+        /// <summary>
+        /// Inferred: the cartography skill mod's plugin GUID is named nowhere in the code (see README).
+        /// </summary>
+        internal const string CartographyGuid = "advize.CartographySkill";
         private const Skills.SkillType CartographySkill = (Skills.SkillType)1337;
         private static BetterMapHooks hooks;
         private static MethodInfo vendor, enabledGetter, baseGetter, stepGetter;

@@ -301,8 +301,11 @@ namespace RenneVio
             if (!enabled || __result == null) return;
             if (__state)
             {
-                // Assigning false here restores the hidden state for this type.
-                BetterMapAccess.Visible(__instance)[(int)__result.m_type] = false;
+                // Assigning false here restores the hidden state for this type, at the same slot
+                // BeforeAdd read: a type outside the visibility array uses the Icon3 slot.
+                bool[] visible = BetterMapAccess.Visible(__instance);
+                int type = (int)__result.m_type;
+                visible[type < 0 || type >= visible.Length ? (int)Minimap.PinType.Icon3 : type] = false;
                 BetterMapAccess.Redraw(__instance);
             }
             // Pins added outside a load are given identities at once. Pins added during a load are

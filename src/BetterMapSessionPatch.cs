@@ -31,7 +31,7 @@ namespace RenneVio
         internal static void Prepare(Assembly assembly)
         {
             if (pending || enabled) return;
-            BetterMapAccess api = BetterMapAccess.Prepare(assembly, "Map.Session");
+            BetterMapAccess api = BetterMapAccess.Prepare(assembly, "Map.Session", false);
             if (api == null) return;
             // Prepare can run again after a failed Verify. Clearing here prevents duplicate reset
             // actions.

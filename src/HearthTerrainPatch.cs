@@ -17,6 +17,11 @@ namespace RenneVio
         internal const string RuneGuid = "runecrafter.RuneMagic";
         internal const string Owner = "RenneVio.Terrain.HearthBelow";
         internal const string ReplayOwner = Owner + ".Replay", HearthBuild = "99AB21C3D0923E1D7D4ED76B7EE14F76414E10CC81523BDBB1A3274A5DBCEB01", RuneBuild = "618B66574C52F5E9C953BF75066A21C0542C4AF1814616AF0527C3C548123856";
+        /// <summary>
+        /// The digging mod's build that the precision tool integration is audited against; the
+        /// replay decoder must accept it too, or the precision fills could never be read back.
+        /// </summary>
+        private const string PrecisionHearthBuild = "85E2F266C36EC916E714832C48B771F6FA61F80C7360DF095E813E21B372C5E1";
         private const byte RepairType = 200;
         private const long RepairTag = 0x444E4301L;
         private static int dataKey;
@@ -127,8 +132,9 @@ namespace RenneVio
             }
             // Stops here if the digging mod's assembly is not a known build. Every name looked up
             // below is tied to that build.
-            Guard.Build(hearth, HearthBuild);
-            Guard.Build(typeof(TerrainComp).Assembly, "25A0A107DCE4D834C44C2B72D0EAFD5CB7793933BDA81816ACCFA1EA9543DACE", "0DFC7E81436F822121148EFED859BA1E661D58B9484BD45E3B6F33B6DD86BFAD", "E7220DC5D9CF9D38270E751352D94918308E59CCA86E56C4BDA0210016C847FA", "94998885B103D6E5F5480123EAEE0A093E82AF2DDEEEE37536C15BF555F24F3A", "EF8C8D3A1F45694EF7A701E8E2A25BF8A3874C951A2639C81DFE614CE3AA5FA3", "C36B81C1733C48D00DD567E41010E6DC95F8DAC877E0701CDB6B8C213ADE7812");
+            Guard.Build(hearth, HearthBuild, PrecisionHearthBuild);
+            Guard.Build(typeof(TerrainComp).Assembly, "25A0A107DCE4D834C44C2B72D0EAFD5CB7793933BDA81816ACCFA1EA9543DACE", "0DFC7E81436F822121148EFED859BA1E661D58B9484BD45E3B6F33B6DD86BFAD", "E7220DC5D9CF9D38270E751352D94918308E59CCA86E56C4BDA0210016C847FA", "94998885B103D6E5F5480123EAEE0A093E82AF2DDEEEE37536C15BF555F24F3A", "EF8C8D3A1F45694EF7A701E8E2A25BF8A3874C951A2639C81DFE614CE3AA5FA3", "C36B81C1733C48D00DD567E41010E6DC95F8DAC877E0701CDB6B8C213ADE7812",
+                "9F959C0396EC4240D47FCBE5D0D062C428CC627244506DB5EA567F9D77B2B769", "648F3F8ED7B44C3D3CD612ACD782743D9E03AF7E60B7FE72D5827523E95505FD", "72F77A0E9C70CF0329E9F1F58687BBA5DC9FC77F203BC1826F3A3CA1A7B81312");
             Type world = Guard.Type(hearth, "HearthBelow.VoxelMagic.VoxelWorld"), zone = Guard.Type(hearth, "HearthBelow.VoxelMagic.VoxelZone"), operation = Guard.Type(hearth, "HearthBelow.VoxelMagic.CarveOp"), data = Guard.Type(hearth, "HearthBelow.VoxelMagic.CarveData"), plugin = Guard.Type(hearth, "HearthBelow.HearthBelowPlugin");
             operationType = operation;
             Type list = typeof(List<>).MakeGenericType(operation);
@@ -197,7 +203,7 @@ namespace RenneVio
                 return;
             }
 
-            Guard.Build(hearth, HearthBuild);
+            Guard.Build(hearth, HearthBuild, PrecisionHearthBuild);
             // Surface edits write repair carves, and the digging mod can only read those back
             // through the replay patches. Without them the edits would be saved and later replayed
             // as plain pickaxe cuts, so this setup refuses to continue.
@@ -632,6 +638,42 @@ namespace RenneVio
             return result;
         }
 
+        /// <summary>
+        /// True while the repair decoder is patched or applied, so saved precision fills can be
+        /// read back by the digging mod.
+        /// </summary>
+        internal static bool PrecisionDecoderAvailable => replayPending || replayEnabled;
+
+        /// <summary>
+        /// True while both the replay and the surface fills are applied; precision tools queue
+        /// fills only then.
+        /// </summary>
+        internal static bool PrecisionReady => enabled && replayEnabled;
+
+        /// <summary>
+        /// A precision raise of one vertex, indexed with the heightmap's row stride of width + 1,
+        /// fills like RaiseFill.
+        /// </summary>
+        internal static void PrecisionRaise(TerrainComp comp, Vector3 target, float step, int vertex, float surfaceY)
+        {
+            int stride = compWidth(comp) + 1;
+            RaiseFill(comp, target, vertex % stride, vertex / stride, step, surfaceY);
+        }
+
+        /// <summary>
+        /// A precision smooth of one vertex. The fill moves the floor toward the target, at most
+        /// one unit per edit, and is capped at the smoothed surface.
+        /// </summary>
+        internal static void PrecisionSmooth(TerrainComp comp, Vector3 target, int vertex, float surfaceY)
+        {
+            int stride = compWidth(comp) + 1;
+            int x = vertex % stride, z = vertex / stride;
+            if (Floor(comp, x, z, out float floor))
+            {
+                Queue(comp, x, z, floor, floor + Mathf.Clamp(target.y - floor, -1f, 1f), surfaceY);
+            }
+        }
+
         private static bool FoundationVertex(object terrainHolder, TerrainComp comp, int x, int z, float delta)
         {
             Heightmap map = heightmap(comp);
@@ -744,7 +786,7 @@ namespace RenneVio
             return true;
         }
 
-        private static void Begin()
+        internal static void Begin()
         {
             // Only the outermost call resets the action, so nested patched calls add to the same
             // set of records.
@@ -758,7 +800,7 @@ namespace RenneVio
         /// Records are saved only when the outermost call ends without an exception. The exception
         /// is passed on unchanged.
         /// </summary>
-        private static Exception End(Exception __exception)
+        internal static Exception End(Exception __exception)
         {
             if (--depth > 0)
             {

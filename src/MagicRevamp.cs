@@ -183,7 +183,7 @@ namespace RenneVio {
 	internal static class MagicRevampEitrPatch {
 		internal const string Name = "MagicRevamp.Eitr";
 		internal const string Owner = "RenneVio.MagicRevamp.Eitr";
-		private const string VendorOwner = "seltetor.MagicRevamp";
+		private const string VendorOwner = MagicRevampInventoryPatch.Guid;
 		private static MethodInfo target;
 		private static MethodInfo vendorTranspiler;
 		private static MethodInfo vendorHelper;
@@ -283,7 +283,7 @@ namespace RenneVio {
 
 	internal static class MagicRevampHudPatch {
 		internal const string Owner = "RenneVio.MagicRevamp.Hud";
-		private const string VendorOwner = "seltetor.MagicRevamp";
+		private const string VendorOwner = MagicRevampInventoryPatch.Guid;
 		private static bool applied;
 		private static Assembly pending;
 

@@ -52,7 +52,7 @@ namespace RenneVio {
       // Clearing pending first means a failed attempt is not retried on a later call.
       if (!pending) return; pending = false; var harmony = new Harmony(Owner);
       try {
-        Guard.Sole(add, vendor, "blacks7ar.MagicRevamp", HarmonyPatchType.Postfix);
+        Guard.Sole(add, vendor, MagicRevampInventoryPatch.Guid, HarmonyPatchType.Postfix);
         // Cleared before patching because the transpiler sets it while Patch runs.
         rewritten = false;
         // Open runs before other prefixes (priority 800) so the scope exists before Capture fires.

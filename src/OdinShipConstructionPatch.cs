@@ -10,6 +10,10 @@ namespace RenneVio
 {
     internal static class OdinShipConstructionPatch
     {
+        /// <summary>
+        /// Inferred: the ship mod's plugin GUID is named nowhere in the code (see README).
+        /// </summary>
+        internal const string Guid = "marlthon.OdinShip";
         internal const string Prefab = "ShipConstruction";
         private const int Supports = 6;
         private static bool pending;

@@ -16,7 +16,7 @@ namespace RenneVio {
         // its own clock instead. With ImpactfulSkills also present, the
         // UsefulPaths cart mass prefix is ordered before the Hauling reduction.
         internal const string Guid = "RustyMods.UsefulPaths";
-        private const string Impact = "MidnightsFX.ImpactfulSkills";
+        internal const string Impact = "MidnightsFX.ImpactfulSkills";
         private const string VendorHash =
             "BFBA84D4AEA9860F48265321C9BE07B2602F8C735CAAA57EB60B662A511EFCE3";
         private const string ImpactHash =

@@ -6,15 +6,26 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
+    public bool IsOwner() => GetComponent<ZNetView>()?.GetZDO()?.IsOwner() ?? true;
+    protected virtual void CustomFixedUpdate(float dt) { }
 }
 
 public class Humanoid : Character
 {
+    private readonly Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+
+    public Inventory GetInventory() => m_inventory;
+    public ItemDrop.ItemData GetCurrentWeapon() => m_inventory.GetAllItems().Find(item => item.m_equipped && item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Ammo);
+    public ItemDrop.ItemData GetAmmoItem() => m_inventory.GetAllItems().Find(item => item.m_equipped && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo);
 }
 
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    public readonly Dictionary<Skills.SkillType, float> skills = new Dictionary<Skills.SkillType, float>();
+
+    public float GetSkillFactor(Skills.SkillType skill) => skills.TryGetValue(skill, out float factor) ? factor : 0f;
 
     private bool TakeInput() => true;
 }
@@ -22,6 +33,7 @@ public class Player : Humanoid
 public class ZDO
 {
     private readonly Dictionary<int, Vector3> vectors = new Dictionary<int, Vector3>();
+    private readonly Dictionary<int, byte[]> arrays = new Dictionary<int, byte[]>();
     private Vector3 position;
     private Quaternion rotation = Quaternion.identity;
 
@@ -36,6 +48,10 @@ public class ZDO
     public void SetRotation(Quaternion value) => rotation = value;
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => vectors.TryGetValue(hash, out Vector3 value) ? value : defaultValue;
     public void Set(int hash, Vector3 value) => vectors[hash] = value;
+    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => arrays.TryGetValue(hash, out byte[] value) ? value : defaultValue;
+    public void Set(int hash, byte[] value) => arrays[hash] = value;
+    public int GetPrefab() => Prefab;
+    public int Prefab { get; set; }
 }
 
 public class ZDOMan

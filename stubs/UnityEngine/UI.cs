@@ -12,6 +12,16 @@ namespace UnityEngine.UI
     public class Graphic : EventSystems.UIBehaviour
     {
     }
+
+    public class Image : Graphic
+    {
+        public Sprite sprite { get; set; }
+    }
+
+    public class Text : Graphic
+    {
+        public string text { get; set; }
+    }
 }
 
 namespace TMPro
@@ -19,5 +29,6 @@ namespace TMPro
     public class TMP_Text : UnityEngine.UI.Graphic
     {
         public virtual string text { get; set; }
+        public void SetText(string sourceText) => text = sourceText;
     }
 }

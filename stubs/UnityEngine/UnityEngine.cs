@@ -15,6 +15,8 @@ namespace UnityEngine
 
         public static void Destroy(Object target) => DestroyImmediate(target);
 
+        public static void DestroyImmediate(Object target, bool allowDestroyingAssets) => DestroyImmediate(target);
+
         public static void DestroyImmediate(Object target)
         {
             if (target == null) return;
@@ -72,10 +74,15 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
+        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
+        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             transform.Walk().Where(t => includeInactive || t.gameObject.activeInHierarchy)
                 .SelectMany(t => t.gameObject.components.OfType<T>()).ToArray();
+
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) =>
+            GetComponentsInChildren<Component>(includeInactive).Where(type.IsInstanceOfType).ToArray();
     }
 
     public class Component : Object
@@ -83,7 +90,18 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => gameObject.GetComponent(type);
+        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentsInChildren(type, includeInactive);
+        public Component GetComponentInChildren(Type type) => GetComponentsInChildren(type).FirstOrDefault();
+
+        public Component GetComponentInParent(Type type)
+        {
+            for (Transform at = transform; at != null; at = at.parent)
+                if (at.gameObject.GetComponent(type) is Component found) return found;
+            return null;
+        }
     }
 
     public class Behaviour : Component
@@ -101,6 +119,7 @@ namespace UnityEngine
         public Transform parent { get; private set; }
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
+        public Vector3 localScale { get; set; } = Vector3.one;
         public int childCount => children.Count;
 
         public Transform GetChild(int index) => children[index];
@@ -139,7 +158,8 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
-        public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
+        public float sqrMagnitude => x * x + y * y + z * z;
+        public float magnitude => (float)Math.Sqrt(sqrMagnitude);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -195,6 +215,13 @@ namespace UnityEngine
         public static int RoundToInt(float value) => (int)Math.Round(value, MidpointRounding.ToEven);
         public static int FloorToInt(float value) => (int)Math.Floor(value);
         public static int CeilToInt(float value) => (int)Math.Ceiling(value);
+    }
+
+    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, LinuxServer = 41, WindowsServer = 42 }
+
+    public static class Application
+    {
+        public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
     }
 
     public static class Time
