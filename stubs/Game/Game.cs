@@ -7,6 +7,7 @@ using UnityEngine;
 public class Character : MonoBehaviour
 {
     public bool IsOwner() => GetComponent<ZNetView>()?.GetZDO()?.IsOwner() ?? true;
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport) => true;
     protected virtual void CustomFixedUpdate(float dt) { }
 }
 

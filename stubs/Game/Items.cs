@@ -104,8 +104,10 @@ public class Inventory
         return left == 0;
     }
 
+    /// <summary>Moves up to amount from the item's stack into the slot, as a new stack or onto a matching one.</summary>
     public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool skipValidPositionCheck = false)
     {
+        amount = Mathf.Min(amount, item.m_stack);
         ItemDrop.ItemData at = GetItemAt(x, y);
         if (at == null)
         {
@@ -116,6 +118,7 @@ public class Inventory
         }
         else if (at.m_shared.m_name == item.m_shared.m_name && at.m_stack + amount <= at.m_shared.m_maxStackSize) at.m_stack += amount;
         else return false;
+        item.m_stack -= amount;
         Changed();
         return true;
     }
