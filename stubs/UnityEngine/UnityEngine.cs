@@ -11,7 +11,7 @@ namespace UnityEngine
         private string objectName;
         internal bool destroyed;
 
-        public string name { get => objectName ?? GetType().Name; set => objectName = value; }
+        public virtual string name { get => objectName ?? GetType().Name; set => objectName = value; }
 
         public static void Destroy(Object target) => DestroyImmediate(target);
 
@@ -89,6 +89,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
