@@ -16,7 +16,8 @@ public class Heightmap : MonoBehaviour
     public float GetHeight(int x, int z) => heights.TryGetValue(z * (m_width + 1) + x, out float height) ? height : 0f;
     public void SetHeight(int x, int z, float height) => heights[z * (m_width + 1) + x] = height;
     public static Heightmap FindHeightmap(Vector3 point) => null;
-    public static List<Heightmap> GetAllHeightmaps() => new List<Heightmap>();
+    public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
+    public static List<Heightmap> GetAllHeightmaps() => s_heightmaps;
     private void RebuildCollisionMesh() { }
 }
 
