@@ -189,13 +189,9 @@ public class CoreGroupTests
         ((IEnumerable<CodeInstruction>)Private.Call(typeof(AaaRecipeRowsPatch), "Rewrite", code, original)).ToList();
 
     /// <summary>A postfix with the audited row-discard IL and the given number of locals.</summary>
-    private static MethodInfo Pagination(int localCount)
+    private static MethodInfo Pagination(int localCount) => Emitted.Method(typeof(void), Enumerable.Range(0, localCount)
+        .Select(index => index == 10 ? typeof(HashSet<GameObject>) : index == 34 ? typeof(int) : index == 35 ? typeof(GameObject) : typeof(object)).ToArray(), (il, locals) =>
     {
-        TypeBuilder type = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("Pagination" + localCount), AssemblyBuilderAccess.Run)
-            .DefineDynamicModule("Pagination").DefineType("Paginator", TypeAttributes.Public);
-        ILGenerator il = type.DefineMethod("Postfix", MethodAttributes.Public | MethodAttributes.Static).GetILGenerator();
-        LocalBuilder[] locals = Enumerable.Range(0, localCount).Select(index => il.DeclareLocal(
-            index == 10 ? typeof(HashSet<GameObject>) : index == 34 ? typeof(int) : index == 35 ? typeof(GameObject) : typeof(object))).ToArray();
         Label kept = il.DefineLabel();
         il.Emit(Ldloc_S, locals[10]);
         il.Emit(Ldloc_S, locals[35]);
@@ -208,6 +204,5 @@ public class CoreGroupTests
         il.Emit(Ldloc_S, locals[34]);
         il.Emit(Pop);
         il.Emit(Ret);
-        return type.CreateType().GetMethod("Postfix");
-    }
+    });
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -88,4 +89,19 @@ public static class Private
     public static void Set(object target, string name, object value) => target.GetType().GetField(name, All).SetValue(target, value);
     public static object Get(Type type, string name) => type.GetField(name, All).GetValue(null);
     public static object Get(object target, string name) => target.GetType().GetField(name, All).GetValue(target);
+}
+
+/// <summary>Builds small static methods whose IL has an audited shape, for transpilers that check locals.</summary>
+public static class Emitted
+{
+    private static int count;
+
+    public static MethodInfo Method(Type returns, Type[] locals, Action<ILGenerator, LocalBuilder[]> body)
+    {
+        TypeBuilder type = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("Emitted" + ++count), AssemblyBuilderAccess.Run)
+            .DefineDynamicModule("Emitted").DefineType("Audited", TypeAttributes.Public);
+        ILGenerator il = type.DefineMethod("Body", MethodAttributes.Public | MethodAttributes.Static, returns, Type.EmptyTypes).GetILGenerator();
+        body(il, locals.Select(il.DeclareLocal).ToArray());
+        return type.CreateType().GetMethod("Body");
+    }
 }

@@ -299,12 +299,9 @@ public class TerrainTests : IDisposable
     public static List<QueuedZDO> QueuedNearObjects;
 
     /// <summary>StructureGuard.Collect's audited body: read the pending list, then walk it.</summary>
-    private static MethodInfo Collect(bool extraRead)
+    private static MethodInfo Collect(bool extraRead) => Emitted.Method(typeof(void),
+        new[] { typeof(ZNetScene), typeof(List<ZDO>), typeof(List<ZDO>.Enumerator), typeof(ZDO), typeof(Vector2s) }, (il, _) =>
     {
-        TypeBuilder type = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("Collect" + extraRead), AssemblyBuilderAccess.Run)
-            .DefineDynamicModule("Collect").DefineType("StructureGuard", TypeAttributes.Public);
-        ILGenerator il = type.DefineMethod("Collect", MethodAttributes.Public | MethodAttributes.Static).GetILGenerator();
-        foreach (Type local in new[] { typeof(ZNetScene), typeof(List<ZDO>), typeof(List<ZDO>.Enumerator), typeof(ZDO), typeof(Vector2s) }) il.DeclareLocal(local);
         Label loop = il.DefineLabel(), next = il.DefineLabel();
         il.Emit(Ldsfld, typeof(TerrainTests).GetField(nameof(Pending)));
         il.Emit(Ldloc_0);
@@ -333,8 +330,7 @@ public class TerrainTests : IDisposable
         il.Emit(Ldloc_1);
         il.Emit(Pop);
         il.Emit(Ret);
-        return type.CreateType().GetMethod("Collect");
-    }
+    });
 
     [Fact]
     public void TheStructureHoldReadsTheRenderersPendingQueue()

@@ -249,16 +249,11 @@ public class WorldGroupTests
     }
 
     /// <summary>A method whose body declares exactly these locals.</summary>
-    private static MethodInfo Locals(params Type[] locals)
+    private static MethodInfo Locals(params Type[] locals) => Emitted.Method(typeof(bool), locals, (il, _) =>
     {
-        TypeBuilder type = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("Locals" + locals.Length), AssemblyBuilderAccess.Run)
-            .DefineDynamicModule("Locals").DefineType("Unlocks", TypeAttributes.Public);
-        ILGenerator il = type.DefineMethod("isUnlockable", MethodAttributes.Public | MethodAttributes.Static, typeof(bool), new[] { typeof(Piece) }).GetILGenerator();
-        foreach (Type local in locals) il.DeclareLocal(local);
         il.Emit(Ldc_I4_0);
         il.Emit(Ret);
-        return type.CreateType().GetMethod("isUnlockable");
-    }
+    });
 
     public class SpriteFade : MonoBehaviour
     {
