@@ -122,9 +122,9 @@ namespace BepInEx.Configuration
     {
         private readonly Dictionary<(string, string), ConfigEntryBase> entries = new Dictionary<(string, string), ConfigEntryBase>();
 
-        public ConfigFile(string configPath) => ConfigFilePath = configPath;
-
-        public string ConfigFilePath { get; }
+        public ConfigFile(string configPath)
+        {
+        }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {

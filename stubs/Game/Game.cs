@@ -46,7 +46,6 @@ public class ZDO
     public Vector3 GetPosition() => position;
     public void SetPosition(Vector3 value) => position = value;
     public Quaternion GetRotation() => rotation;
-    public void SetRotation(Quaternion value) => rotation = value;
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => vectors.TryGetValue(hash, out Vector3 value) ? value : defaultValue;
     public void Set(int hash, Vector3 value) => vectors[hash] = value;
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => arrays.TryGetValue(hash, out byte[] value) ? value : defaultValue;

@@ -12,8 +12,6 @@ public struct Vector2i
 
 public class ItemDrop : MonoBehaviour
 {
-    public ItemData m_itemData = new ItemData();
-
     public class ItemData
     {
         public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo = 9, Customization, Legs, Hands, Trophie, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable }
@@ -80,30 +78,6 @@ public class Inventory
     public ItemDrop.ItemData GetAmmoItem(string ammoName, string matchPrefabName = null) =>
         m_inventory.Where(i => i.m_shared.m_ammoType == ammoName).OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).FirstOrDefault();
 
-    /// <summary>Adds the item's stack, filling matching stacks first, then free slots.</summary>
-    public bool AddItem(ItemDrop.ItemData item)
-    {
-        int left = item.m_stack;
-        foreach (ItemDrop.ItemData stack in m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality))
-        {
-            int moved = Mathf.Min(left, stack.m_shared.m_maxStackSize - stack.m_stack);
-            stack.m_stack += moved;
-            left -= moved;
-        }
-        for (int slot = 0; left > 0 && slot < m_width * m_height; slot++)
-        {
-            if (GetItemAt(slot % m_width, slot / m_width) != null) continue;
-            ItemDrop.ItemData placed = item.Clone();
-            placed.m_stack = Mathf.Min(left, item.m_shared.m_maxStackSize);
-            placed.m_gridPos = new Vector2i(slot % m_width, slot / m_width);
-            m_inventory.Add(placed);
-            left -= placed.m_stack;
-        }
-        item.m_stack = left;
-        Changed();
-        return left == 0;
-    }
-
     /// <summary>Moves up to amount from the item's stack into the slot, as a new stack or onto a matching one.</summary>
     public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool skipValidPositionCheck = false)
     {
@@ -149,7 +123,6 @@ public class Inventory
 public class Attack
 {
     public float m_attackEitr;
-    public ItemDrop.ItemData m_lastUsedAmmo;
 
     private static ItemDrop.ItemData FindAmmo(Humanoid character, ItemDrop.ItemData weapon) => null;
     private float GetAttackEitr() => m_attackEitr;

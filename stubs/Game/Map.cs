@@ -15,8 +15,9 @@ public class Minimap : MonoBehaviour
 
     public class PinNameData
     {
-        public PinNameData(PinData pin) => Pin = pin;
-        public PinData Pin { get; }
+        public PinNameData(PinData pin)
+        {
+        }
     }
 
     public class PinData
@@ -78,7 +79,6 @@ public class ZPackage
 
     public void Write(int value) => writer.Write(value);
     public void Write(long value) => writer.Write(value);
-    public void Write(float value) => writer.Write(value);
     public void Write(bool value) => writer.Write(value);
     public void Write(string value) => writer.Write(value);
 
@@ -104,7 +104,6 @@ public class ZPackage
 
     public int ReadInt() => reader.ReadInt32();
     public long ReadLong() => reader.ReadInt64();
-    public float ReadSingle() => reader.ReadSingle();
     public bool ReadBool() => reader.ReadBoolean();
     public string ReadString() => reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());

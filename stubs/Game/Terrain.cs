@@ -15,7 +15,6 @@ public class Heightmap : MonoBehaviour
 
     public float GetHeight(int x, int z) => heights.TryGetValue(z * (m_width + 1) + x, out float height) ? height : 0f;
     public void SetHeight(int x, int z, float height) => heights[z * (m_width + 1) + x] = height;
-    public static Heightmap FindHeightmap(Vector3 point) => null;
     public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
     public static List<Heightmap> GetAllHeightmaps() => s_heightmaps;
     private void RebuildCollisionMesh() { }
@@ -32,7 +31,6 @@ public class TerrainComp : MonoBehaviour
     private bool[] m_modifiedHeight;
 
     public bool IsOwner() => m_nview != null && m_nview.GetZDO() != null && m_nview.GetZDO().IsOwner();
-    public static TerrainComp FindTerrainCompiler(Vector3 point) => null;
     private void ApplyToHeightmap(Texture2D clearedMask, List<float> heights, float[] levelOnly, float[] smoothOnly, Heightmap heightmap) { }
     private void LevelTerrain(Vector3 worldPos, float radius, bool square) { }
     private void RaiseTerrain(Vector3 worldPos, float radius, float delta, bool square, float power) { }
