@@ -161,31 +161,40 @@ public class MagicTests : IDisposable
 
     public static float Helper(Attack attack) => -1f;
 
-    [Fact]
-    public void EitrCostFollowsTheAmmoActuallyFoundInTheAuditedShapeOnly()
-    {
-        Type eitr = typeof(MagicRevampEitrPatch);
-        Private.Set(eitr, "vendorHelper", typeof(MagicTests).GetMethod(nameof(Helper)));
-        List<CodeInstruction> Body(OpCode weapon) => new List<CodeInstruction>
-        {
-            new CodeInstruction(weapon), new CodeInstruction(Ldfld, AccessTools.Field(typeof(Item), "m_shared")),
-            new CodeInstruction(Ldfld, AccessTools.Field(typeof(Item.SharedData), "m_attack")),
-            new CodeInstruction(Call, typeof(MagicTests).GetMethod(nameof(Helper))), new CodeInstruction(Stloc_0), new CodeInstruction(Ret),
-        };
-        List<CodeInstruction> rewritten = MagicRevampEitrPatch.Rewrite(Body(Ldarg_2)).ToList();
-        Assert.Equal(new[] { Ldarg_2, Ldfld, Ldfld, Ldarg_1, Ldarg_2, Call, Stloc_0, Ret }, rewritten.Select(i => i.opcode));
-        Assert.Equal("ResolveCost", ((MethodInfo)rewritten[5].operand).Name);
-        Assert.Equal(6, MagicRevampEitrPatch.Rewrite(Body(Ldarg_1)).Count());
+    /// <summary>The spell mod's transpiler: the weapon's eitr cost is read through its helper.</summary>
+    public static IEnumerable<CodeInstruction> VendorEitr(IEnumerable<CodeInstruction> code) =>
+        code.Select(i => i.LoadsField(AccessTools.Field(typeof(Attack), nameof(Attack.m_attackEitr))) ? new CodeInstruction(Call, typeof(MagicTests).GetMethod(nameof(Helper))) : i);
 
+    [Fact]
+    public void AScrollCastFromAStaffCostsTheScrollsEitrOnlyInTheAuditedShape()
+    {
+        using Host host = new Host();
+        Type eitr = typeof(MagicRevampEitrPatch);
+        MethodInfo target = Guard.Method(typeof(Attack), "GetAttackEitr", typeof(float), typeof(Character), typeof(Item)), helper = typeof(MagicTests).GetMethod(nameof(Helper));
+        Private.Set(eitr, "vendorHelper", helper);
+        List<CodeInstruction> changed = new List<CodeInstruction>
+        {
+            new CodeInstruction(Ldarg_1), new CodeInstruction(Ldfld, AccessTools.Field(typeof(Item), "m_shared")),
+            new CodeInstruction(Ldfld, AccessTools.Field(typeof(Item.SharedData), "m_attack")), new CodeInstruction(Call, helper), new CodeInstruction(Stloc_0),
+        };
+        Assert.Equal(changed.Select(i => i.opcode), MagicRevampEitrPatch.Rewrite(changed).Select(i => i.opcode));
+
+        new Harmony(MagicRevampInventoryPatch.Guid).Patch(target, transpiler: new HarmonyMethod(typeof(MagicTests).GetMethod(nameof(VendorEitr))));
+        Private.Set(eitr, "target", target);
+        Private.Set(eitr, "vendorTranspiler", typeof(MagicTests).GetMethod(nameof(VendorEitr)));
+        Private.Set(eitr, "vendorCost", (Func<Attack, float>)Helper);
+        Private.Set(eitr, "findAmmo", Delegate.CreateDelegate(typeof(Func<Humanoid, Item, Item>), Guard.Method(typeof(Attack), "FindAmmo", typeof(Item), typeof(Humanoid), typeof(Item))));
+        Private.Set(eitr, "pending", true);
         Enable(typeof(MagicRevampInventoryPatch));
-        Enable(eitr);
-        Item scroll = new Item { m_shared = { m_attack = { m_attackEitr = 12f } } };
-        Private.Set(eitr, "findAmmo", (Func<Humanoid, Item, Item>)((_, _) => scroll));
-        Attack shared = new Attack { m_attackEitr = 5f };
-        float Cost(Character character) => (float)Private.Call(eitr, "ResolveCost", shared, character, staff);
+        MagicRevampEitrPatch.Verify();
+        Assert.StartsWith("MagicRevamp.Eitr: APPLIED", Assert.Single(host.Of("MagicRevamp.Eitr")));
+        staff.m_shared.m_attack.m_attackEitr = 5f;
+        Item scroll = Add(player.GetInventory(), "$bmr_scroll_fire", 1, 0);
+        scroll.m_shared.m_attack.m_attackEitr = 12f;
+        float Cost(Character character) => (float)target.Invoke(new Attack(), new object[] { character, staff });
         Assert.Equal(12f, Cost(player));
         Assert.Equal(5f, Cost(new GameObject().AddComponent<Character>()));
-        scroll = null;
+        player.GetInventory().RemoveItem(scroll);
         Assert.Equal(5f, Cost(player));
     }
 

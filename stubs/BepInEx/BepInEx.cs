@@ -3,7 +3,6 @@
 // (example/ or a test) fills Chainloader.PluginInfos and calls the plugin's Awake, Start and Update.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
@@ -17,12 +16,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -47,18 +44,13 @@ namespace BepInEx
         public string Location { get; set; }
     }
 
-    public static class Paths
-    {
-        public static string ConfigPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "config");
-    }
-
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
+            Config = new ConfigFile(metadata.GUID + ".cfg");
         }
 
         public ConfigFile Config { get; }
@@ -79,40 +71,18 @@ namespace BepInEx.Configuration
 {
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(string section, string key, object defaultValue, string description)
-        {
-            Section = section;
-            Key = key;
-            DefaultValue = defaultValue;
-            Description = description;
-        }
+        protected ConfigEntryBase(string key) => Key = key;
 
-        public string Section { get; }
         public string Key { get; }
-        public object DefaultValue { get; }
-        public string Description { get; }
         public abstract object BoxedValue { get; set; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        private T value;
-
         public ConfigEntry(string section, string key, T defaultValue, string description)
-            : base(section, key, defaultValue, description) => value = defaultValue;
+            : base(key) => Value = defaultValue;
 
-        public event EventHandler SettingChanged;
-
-        public T Value
-        {
-            get => value;
-            set
-            {
-                if (Equals(this.value, value)) return;
-                this.value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
-            }
-        }
+        public T Value { get; set; }
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
     }

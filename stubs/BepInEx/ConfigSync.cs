@@ -9,9 +9,10 @@ namespace ConditionalConfigSync
     {
         private readonly List<ConfigEntryBase> synced = new List<ConfigEntryBase>();
 
-        public ConfigSync(string name) => Name = name;
+        public ConfigSync(string name)
+        {
+        }
 
-        public string Name { get; }
         public IReadOnlyList<ConfigEntryBase> SyncedEntries => synced;
 
         public void AddConfigEntry<T>(ConfigEntry<T> entry) => synced.Add(entry);

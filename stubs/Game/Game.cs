@@ -56,6 +56,8 @@ public class ZDO
 
 public class ZDOMan
 {
+    public ZDOMan(int width) { }
+
     public static long SessionID { get; set; } = 1;
     public static long GetSessionID() => SessionID;
 }

@@ -76,7 +76,7 @@ public class Inventory
         m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
 
     public ItemDrop.ItemData GetAmmoItem(string ammoName, string matchPrefabName = null) =>
-        m_inventory.Where(i => i.m_shared.m_ammoType == ammoName).OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).FirstOrDefault();
+        m_inventory.Where(i => (i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.AmmoNonEquipable) && i.m_shared.m_ammoType == ammoName).OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).FirstOrDefault();
 
     /// <summary>Moves up to amount from the item's stack into the slot, as a new stack or onto a matching one.</summary>
     public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool skipValidPositionCheck = false)
@@ -124,8 +124,21 @@ public class Attack
 {
     public float m_attackEitr;
 
-    private static ItemDrop.ItemData FindAmmo(Humanoid character, ItemDrop.ItemData weapon) => null;
-    private float GetAttackEitr() => m_attackEitr;
+    /// <summary>The equipped ammo when the character carries it for the weapon's ammo type, else the first such ammo carried.</summary>
+    private static ItemDrop.ItemData FindAmmo(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        if (string.IsNullOrEmpty(weapon.m_shared.m_ammoType)) return null;
+        ItemDrop.ItemData ammo = character.GetAmmoItem();
+        if (ammo != null && (!character.GetInventory().ContainsItem(ammo) || ammo.m_shared.m_ammoType != weapon.m_shared.m_ammoType)) ammo = null;
+        return ammo ?? character.GetInventory().GetAmmoItem(weapon.m_shared.m_ammoType);
+    }
+
+    /// <summary>The weapon's eitr cost, read into local 0 (local 1 is the debug build's return value); a negative cost is charged as none.</summary>
+    private float GetAttackEitr(Character character, ItemDrop.ItemData weapon)
+    {
+        float cost = weapon.m_shared.m_attack.m_attackEitr;
+        return cost < 0f ? 0f : cost;
+    }
 }
 
 public class ObjectDB : MonoBehaviour

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using UnityEngine;
 
@@ -39,6 +40,38 @@ public class Minimap : MonoBehaviour
     private List<PinData> m_pins = new List<PinData>();
     private bool[] m_visibleIconTypes = new bool[Enum.GetValues(typeof(PinType)).Length];
     private bool m_pinUpdateRequired;
+
+    public void UpdateExplore(float dt, Player player) { }
+    public byte[] GetMapData() => new byte[0];
+    public byte[] GetSharedMapData(byte[] oldMapData) => oldMapData;
+    public void SetMapData(byte[] data) { }
+    public bool AddSharedMapData(byte[] dataArray) => false;
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0, string author = "")
+    {
+        PinData pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };
+        m_pins.Add(pin);
+        m_pinUpdateRequired = true;
+        return pin;
+    }
+
+    /// <summary>Removes the pin nearest the position within the radius, through RemovePin(PinData).</summary>
+    public bool RemovePin(Vector3 pos, float radius)
+    {
+        PinData nearest = m_pins.Where(pin => Vector3.Distance(pin.m_pos, pos) < radius).OrderBy(pin => Vector3.Distance(pin.m_pos, pos)).FirstOrDefault();
+        if (nearest == null) return false;
+        RemovePin(nearest);
+        return true;
+    }
+
+    public void RemovePin(PinData pin)
+    {
+        DestroyPinMarker(pin);
+        m_pins.Remove(pin);
+        m_pinUpdateRequired = true;
+    }
+
+    private void DestroyPinMarker(PinData pin) { }
 }
 
 public class Game : MonoBehaviour

@@ -7,11 +7,10 @@ public class Heightmap : MonoBehaviour
 {
     public int m_width = 32;
     public float m_scale = 1f;
-    private object m_buildData;
     private readonly Dictionary<int, float> heights = new Dictionary<int, float>();
 
     public bool IsPointInside(Vector3 point, float radius = 0f) =>
-        Mathf.Abs(point.x - transform.position.x) <= m_width * m_scale / 2f + radius && Mathf.Abs(point.z - transform.position.z) <= m_width * m_scale / 2f + radius;
+        System.Math.Abs(point.x - transform.position.x) <= m_width * m_scale / 2f + radius && System.Math.Abs(point.z - transform.position.z) <= m_width * m_scale / 2f + radius;
 
     public float GetHeight(int x, int z) => heights.TryGetValue(z * (m_width + 1) + x, out float height) ? height : 0f;
     public void SetHeight(int x, int z, float height) => heights[z * (m_width + 1) + x] = height;
@@ -25,7 +24,6 @@ public class TerrainComp : MonoBehaviour
     private Heightmap m_hmap;
     private ZNetView m_nview;
     private int m_width = 32;
-    private int m_operations;
     private float[] m_levelDelta;
     private float[] m_smoothDelta;
     private bool[] m_modifiedHeight;
@@ -39,8 +37,6 @@ public class TerrainComp : MonoBehaviour
 
 public class TerrainOp : MonoBehaviour
 {
-    public Settings m_settings = new Settings();
-
     public class Settings
     {
         public bool m_level;
@@ -75,7 +71,8 @@ public class WearNTear : MonoBehaviour
 public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
-    public GameObject GetPrefab(string name) => null;
+    public List<GameObject> m_prefabs = new List<GameObject>();
+    public GameObject GetPrefab(string name) => m_prefabs.Find(prefab => prefab.name == name);
 
     private void CreateDestroyObjects() { }
 }
@@ -90,7 +87,8 @@ public class ZNet : MonoBehaviour
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
-    public static bool InFreeFly() => false;
+    public bool m_freeFly;
+    public static bool InFreeFly() => instance != null && instance.m_freeFly;
 }
 
 public class EffectList

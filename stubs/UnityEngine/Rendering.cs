@@ -16,10 +16,6 @@ namespace UnityEngine
     {
     }
 
-    public class Shader : Object
-    {
-    }
-
     public class Material : Object
     {
         public Material(Material source) => name = source?.name;
