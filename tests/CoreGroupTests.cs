@@ -12,7 +12,7 @@ using static System.Reflection.Emit.OpCodes;
 
 namespace RenneVio.Tests;
 
-/// <summary>The rules behind the guard of the UI, crafting, fireplace and sync groups.</summary>
+/// <summary>The rules behind the guard of the UI, crafting, fireplace, sync and animation groups.</summary>
 public class CoreGroupTests
 {
     [Fact]
@@ -205,4 +205,34 @@ public class CoreGroupTests
         il.Emit(Pop);
         il.Emit(Ret);
     });
+
+    private static readonly List<bool> cached = new List<bool>();
+
+    private static bool VpoCache(ZSyncAnimation __instance, int hash, bool value)
+    {
+        cached.Add(value);
+        return true;
+    }
+
+    private static void ZenFix(ZSyncAnimation __instance, int hash, ref bool value) => value = false;
+
+    [Fact]
+    public void TheAnimationFixRunsBeforeTheVpoCacheOnceVerified()
+    {
+        using Host host = new Host();
+        Type patch = typeof(VpoAnimationPatch);
+        MethodInfo setBool = AccessTools.Method(typeof(ZSyncAnimation), "SetBool"), cache = AccessTools.Method(typeof(CoreGroupTests), nameof(VpoCache)), fix = AccessTools.Method(typeof(CoreGroupTests), nameof(ZenFix));
+        new Harmony(VpoAnimationPatch.VpoGuid).Patch(setBool, prefix: new HarmonyMethod(cache));
+        new Harmony(VpoAnimationPatch.ZenGuid).Patch(setBool, prefix: new HarmonyMethod(fix));
+        Private.Set(patch, "target", setBool);
+        Private.Set(patch, "vpoPrefix", cache);
+        Private.Set(patch, "zenPrefix", fix);
+        Private.Set(patch, "pending", true);
+        cached.Clear();
+        setBool.Invoke(new GameObject().AddComponent<ZSyncAnimation>(), new object[] { 1, true });
+        VpoAnimationPatch.Verify();
+        Assert.StartsWith("VPO.Animation: APPLIED", Assert.Single(host.Of("VPO.Animation")));
+        setBool.Invoke(new GameObject().AddComponent<ZSyncAnimation>(), new object[] { 1, true });
+        Assert.Equal(new[] { true, false }, cached);
+    }
 }

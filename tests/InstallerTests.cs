@@ -54,10 +54,13 @@ public class InstallerTests
     public void AbsentVendorsLeaveEveryGroupInactiveAndNothingPatched()
     {
         using Host host = new Host();
-        host.Start();
+        CompatibilityInstaller plugin = host.Start();
         foreach (string group in Names.Append("Terrain.HearthBelow.Precision"))
             Assert.EndsWith("inactive.", Assert.Single(host.Of(group)));
+        foreach (string group in new[] { "Performance.IdleSync", "UI.VisibleLocalization" })
+            Assert.Matches("NOT APPLIED; assembly_valheim build [0-9A-F]{64} is not an audited build", Assert.Single(host.Of(group)));
         Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), method => Harmony.GetPatchInfo(method).Owners.Count > 0);
+        Assert.Contains(plugin.Sync.SyncedEntries, entry => entry.Key == "Forge of Potential speed" && (bool)entry.BoxedValue);
     }
 
     [Theory]
@@ -79,25 +82,5 @@ public class InstallerTests
         Assert.Equal("Terrain.HearthBelow.Precision: NOT APPLIED; HearthBelow repair decoder is unavailable.; vendor behavior retained.",
             Assert.Single(host.Of("Terrain.HearthBelow.Precision")));
         Assert.False(Harmony.HasAnyPatches(PrecisionTerrainPatch.FillOwner));
-    }
-
-    [Fact]
-    public void GroupsWithoutVendorsRefuseAnUnknownGameBuild()
-    {
-        using Host host = new Host();
-        host.Start();
-        foreach (string group in new[] { "Performance.IdleSync", "UI.VisibleLocalization" })
-        {
-            Assert.Matches("NOT APPLIED; assembly_valheim build [0-9A-F]{64} is not an audited build", Assert.Single(host.Of(group)));
-            Assert.False(Harmony.HasAnyPatches("RenneVio." + group));
-        }
-    }
-
-    [Fact]
-    public void TheForgeToggleIsBoundAndSynced()
-    {
-        using Host host = new Host();
-        CompatibilityInstaller plugin = host.Start();
-        Assert.Contains(plugin.Sync.SyncedEntries, entry => entry.Key == "Forge of Potential speed" && (bool)entry.BoxedValue);
     }
 }

@@ -30,7 +30,7 @@ public class MagicTests : IDisposable
     {
         Player.m_localPlayer = null;
         foreach (Type group in new[] { typeof(MagicRevampCyclePatch), typeof(MagicRevampInventoryPatch), typeof(MagicRevampCraftingPatch),
-            typeof(MagicRevampAmmoDisplayPatch), typeof(MagicRevampEitrPatch), typeof(MyLittleUiAmmoPatch) })
+            typeof(MagicRevampAmmoDisplayPatch), typeof(MagicRevampEitrPatch), typeof(MagicRevampHudPatch), typeof(MyLittleUiAmmoPatch) })
             Private.Call(group, "Reset");
     }
 
@@ -277,5 +277,35 @@ public class MagicTests : IDisposable
         {
             Private.Set(typeof(MagicRevampPortalPatch), "enabled", false);
         }
+    }
+
+    private static void OtherCrosshair() => MagicRevamp.Patches.HudPatch.Runs.Add("other");
+
+    [Fact]
+    public void OnlyTheSpellModsOwnCrosshairPostfixIsRemoved()
+    {
+        using Host host = new Host();
+        MethodInfo crosshair = AccessTools.Method(typeof(Hud), "UpdateCrosshair");
+        HarmonyMethod vendor = new HarmonyMethod(typeof(MagicRevamp.Patches.HudPatch).GetMethod("UpdateCrosshair_Postfix"));
+        List<string> runs = MagicRevamp.Patches.HudPatch.Runs;
+        string[] Draw()
+        {
+            runs.Clear();
+            crosshair.Invoke(new GameObject().AddComponent<Hud>(), new object[] { player, 0f });
+            return runs.ToArray();
+        }
+        new Harmony(MagicRevampInventoryPatch.Guid).Patch(crosshair, postfix: vendor);
+        new Harmony("tests.other").Patch(crosshair, postfix: new HarmonyMethod(AccessTools.Method(typeof(MagicTests), nameof(OtherCrosshair))));
+        Private.Set(typeof(MagicRevampHudPatch), "pending", typeof(MagicTests).Assembly);
+        MagicRevampHudPatch.Verify();
+        Assert.StartsWith("MagicRevamp.Hud: APPLIED", Assert.Single(host.Of("MagicRevamp.Hud")));
+        Assert.Equal(new[] { "other" }, Draw());
+
+        MagicRevampHudPatch.Reset();
+        new Harmony("tests.other").Patch(crosshair, postfix: vendor);
+        Private.Set(typeof(MagicRevampHudPatch), "pending", typeof(MagicTests).Assembly);
+        MagicRevampHudPatch.Verify();
+        Assert.StartsWith("MagicRevamp.Hud: NOT APPLIED", host.Of("MagicRevamp.Hud").Last());
+        Assert.Equal(new[] { "other", "vendor" }, Draw().OrderBy(run => run));
     }
 }

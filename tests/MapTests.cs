@@ -243,4 +243,77 @@ public class MapTests
             Player.m_localPlayer = null;
         }
     }
+
+    private static readonly List<string> session = new List<string>();
+
+    private static void PinLoad()
+    {
+    }
+
+    private static void Flush() => session.Add("flush");
+
+    private static void Forget() => session.Add("forget");
+
+    private static void LogoutPostfix()
+    {
+    }
+
+    private static void PersistenceReset() => session.Add(Private.Get(typeof(BetterMapSessionPatch), "pinPlayer") == null ? "persistence after players" : "persistence");
+
+    [Fact]
+    public void EachCharactersRecordsStayItsOwnAndASessionEndResetsInOrder()
+    {
+        using Host host = new Host();
+        Type patch = typeof(BetterMapSessionPatch);
+        MethodInfo Own(string name) => AccessTools.Method(typeof(MapTests), name);
+        void Run(MethodBase method, object target, params object[] arguments) => method.Invoke(target, arguments);
+        new Harmony(BetterMapAccess.Guid).Patch(AccessTools.Method(typeof(Game), "Logout"), postfix: new HarmonyMethod(Own(nameof(LogoutPostfix))));
+        new Harmony("tests").Patch(AccessTools.Method(typeof(BetterMapPersistencePatch), "ResetSession"), postfix: new HarmonyMethod(Own(nameof(PersistenceReset))));
+        BetterMapHooks hooks = new BetterMapHooks(BetterMapSessionPatch.Owner);
+        MethodInfo save = AccessTools.Method(typeof(PlayerProfile), "SavePlayerData"), shutdown = AccessTools.Method(typeof(Game), "Shutdown");
+        ConstructorInfo world = AccessTools.Constructor(typeof(ZDOMan), new[] { typeof(int) });
+        foreach ((MethodBase target, string hook, HarmonyPatchType kind) in new (MethodBase, string, HarmonyPatchType)[] {
+            (Own(nameof(LogoutPostfix)), "LogoutRequest", HarmonyPatchType.Prefix), (Own(nameof(PinLoad)), "BeforePinLoad", HarmonyPatchType.Prefix),
+            (Own(nameof(Flush)), "CanFlush", HarmonyPatchType.Prefix), (save, "BeforeSave", HarmonyPatchType.Prefix),
+            (shutdown, "AfterShutdown", HarmonyPatchType.Postfix), (world, "BeforeSession", HarmonyPatchType.Prefix) })
+            hooks.Add(target, patch, hook, kind);
+        List<Action> resets = (List<Action>)Private.Get(patch, "resets");
+        resets.Add(() => session.Add("map mod"));
+        foreach ((string name, string method) in new[] { ("hooks", ""), ("logout", nameof(LogoutPostfix)), ("flush", nameof(Flush)), ("forgetPins", nameof(Forget)) })
+            Private.Set(patch, name, name == "hooks" ? hooks : Own(method));
+        Private.Set(patch, "pending", true);
+        session.Clear();
+        try
+        {
+            BetterMapSessionPatch.Verify();
+            Assert.StartsWith("Map.Session: APPLIED", Assert.Single(host.Of("Map.Session")));
+            Player ann = Player.m_localPlayer = new GameObject().AddComponent<Player>(), bob = new GameObject().AddComponent<Player>();
+            Run(Own(nameof(PinLoad)), null);
+            Run(Own(nameof(PinLoad)), null);
+            Run(save, new PlayerProfile(), bob);
+            Run(save, new PlayerProfile(), ann);
+            Player.m_localPlayer = bob;
+            Run(Own(nameof(Flush)), null);
+            Run(save, new PlayerProfile(), ann);
+            Run(Own(nameof(PinLoad)), null);
+            Assert.Equal(new[] { "forget", "flush", "forget" }, session);
+
+            session.Clear();
+            Game game = new GameObject().AddComponent<Game>();
+            Run(shutdown, game, true);
+            Assert.Empty(session);
+            Private.Set(game, "m_shuttingDown", true);
+            Run(shutdown, game, true);
+            Run(Own(nameof(PinLoad)), null);
+            world.Invoke(new object[] { 1 });
+            Assert.Equal(new[] { "map mod", "persistence", "forget", "map mod", "persistence" }, session);
+            Assert.Null(Private.Get(patch, "pinPlayer"));
+        }
+        finally
+        {
+            resets.Clear();
+            Private.Set(patch, "enabled", false);
+            Player.m_localPlayer = null;
+        }
+    }
 }

@@ -378,6 +378,52 @@ public class TerrainTests : IDisposable
         Assert.Equal(new[] { "Min", "Max", "Max" }, Rewrite(Limits("Min", "Max", "Max")).Take(3).Select(i => ((MethodInfo)i.operand).Name));
     }
 
+    public class HeightIndex
+    {
+        public int Index;
+    }
+
+    [Fact]
+    public void ThePrecisionRaiseReportsItsClampAndItsSkipsOnlyInTheAuditedBody()
+    {
+        Type precision = typeof(PrecisionTerrainPatch);
+        FieldInfo index = typeof(HeightIndex).GetField("Index"), level = AccessTools.Field(typeof(TerrainComp), "m_levelDelta");
+        foreach (string name in new[] { "Min", "Max" })
+            Private.Set(precision, name.ToLower(), typeof(TerrainTests).GetMethod(name));
+        Private.Set(precision, "index", index);
+        Private.Set(precision, "indexType", typeof(HeightIndex));
+        Private.Set(precision, "indexEnumerator", typeof(IEnumerator<HeightIndex>));
+        MethodInfo audited = Emitted.Method(typeof(void), new[] { typeof(int), typeof(float), typeof(float), typeof(float), typeof(float), typeof(IEnumerator<HeightIndex>), typeof(HeightIndex) }, (il, _) => il.Emit(Ret));
+        List<CodeInstruction> Body(FieldInfo written) => new List<CodeInstruction>
+        {
+            new CodeInstruction(Ldloc_1), new CodeInstruction(Ldarg_2), new CodeInstruction(Add), new CodeInstruction(Stloc_3), new CodeInstruction(Ldarg_2), new CodeInstruction(Pop),
+            new CodeInstruction(Ldarg_0), new CodeInstruction(Ldfld, level), new CodeInstruction(Ldloc_S, (byte)6), new CodeInstruction(Ldfld, index),
+            new CodeInstruction(Ldarg_0), new CodeInstruction(Ldfld, level), new CodeInstruction(Ldloc_S, (byte)6), new CodeInstruction(Ldfld, index), new CodeInstruction(Ldelem_R4),
+            new CodeInstruction(Call, typeof(TerrainTests).GetMethod("Min")), new CodeInstruction(Call, typeof(TerrainTests).GetMethod("Max")),
+            new CodeInstruction(Call, AccessTools.Method(typeof(Mathf), "Clamp", new[] { typeof(float), typeof(float), typeof(float) })), new CodeInstruction(Stelem_R4),
+            new CodeInstruction(Ldarg_0), new CodeInstruction(Ldfld, written), new CodeInstruction(Ldloc_S, (byte)6), new CodeInstruction(Ldfld, index),
+            new CodeInstruction(Ldc_I4_1), new CodeInstruction(Stelem_I1), new CodeInstruction(Ret),
+        };
+        Dictionary<MethodBase, bool> results = (Dictionary<MethodBase, bool>)Private.Get(precision, "fillResults");
+        results[audited] = false;
+        List<CodeInstruction> Rewrite(FieldInfo written) => ((IEnumerable<CodeInstruction>)Private.Call(precision, "RewriteRaise", Body(written), audited)).ToList();
+        try
+        {
+            List<CodeInstruction> rewritten = Rewrite(AccessTools.Field(typeof(TerrainComp), "m_modifiedHeight"));
+            Assert.True(results[audited]);
+            Assert.Equal(new[] { "Skipped", "Min", "Max", "Raised" }, rewritten.Where(i => i.opcode == Call).Select(i => ((MethodInfo)i.operand).Name));
+            Assert.Equal(new[] { Ldarg_0, Ldarg_1, Ldarg_2, Ldloc_S, Ldfld, Ldloc_S, Call }, rewritten.SkipWhile(i => !i.Calls(typeof(TerrainTests).GetMethod("Max"))).Skip(1).Take(7).Select(i => i.opcode));
+            List<CodeInstruction> refused = Rewrite(AccessTools.Field(typeof(TerrainComp), "m_smoothDelta"));
+            Assert.False(results[audited]);
+            Assert.Equal(Body(level).Count, refused.Count);
+            Assert.DoesNotContain(refused, i => i.opcode == Call && ((MethodInfo)i.operand).DeclaringType == precision);
+        }
+        finally
+        {
+            results.Remove(audited);
+        }
+    }
+
     public class IndirectInstance : Behaviour
     {
     }

@@ -162,7 +162,7 @@ public class WorldGroupTests
         Assert.True(Craft(true));
     }
 
-    public static void SetMass(float mass)
+    private static void SetMass(float mass)
     {
     }
 
@@ -178,7 +178,7 @@ public class WorldGroupTests
     public void ThePathMassPrefixIsOrderedBeforeTheHaulingReduction()
     {
         using Host host = new Host();
-        MethodInfo cart = typeof(WorldGroupTests).GetMethod(nameof(SetMass));
+        MethodInfo cart = AccessTools.Method(typeof(WorldGroupTests), nameof(SetMass));
         HarmonyMethod path = Guard.Hook(typeof(WorldGroupTests), nameof(PathPrefix)), hauling = Guard.Hook(typeof(WorldGroupTests), nameof(HaulingPrefix), Priority.First);
         new Harmony(UsefulPathsPatch.Impact).Patch(cart, prefix: hauling);
         new Harmony(UsefulPathsPatch.Guid).Patch(cart, prefix: path);
