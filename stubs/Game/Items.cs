@@ -133,7 +133,7 @@ public class Attack
         return ammo ?? character.GetInventory().GetAmmoItem(weapon.m_shared.m_ammoType);
     }
 
-    /// <summary>The weapon's eitr cost, read into local 0 (local 1 is the debug build's return value); a negative cost is charged as none.</summary>
+    /// <summary>The weapon's eitr cost, read into local 0 (local 1 is the unoptimized build's return value); a negative cost is charged as none.</summary>
     private float GetAttackEitr(Character character, ItemDrop.ItemData weapon)
     {
         float cost = weapon.m_shared.m_attack.m_attackEitr;
