@@ -270,17 +270,19 @@ public class MapTests
         new Harmony(BetterMapAccess.Guid).Patch(AccessTools.Method(typeof(Game), "Logout"), postfix: new HarmonyMethod(Own(nameof(LogoutPostfix))));
         new Harmony("tests").Patch(AccessTools.Method(typeof(BetterMapPersistencePatch), "ResetSession"), postfix: new HarmonyMethod(Own(nameof(PersistenceReset))));
         BetterMapHooks hooks = new BetterMapHooks(BetterMapSessionPatch.Owner);
-        MethodInfo save = AccessTools.Method(typeof(PlayerProfile), "SavePlayerData"), shutdown = AccessTools.Method(typeof(Game), "Shutdown");
+        MethodInfo load = Own(nameof(PinLoad)), save = AccessTools.Method(typeof(PlayerProfile), "SavePlayerData"), shutdown = AccessTools.Method(typeof(Game), "Shutdown");
         ConstructorInfo world = AccessTools.Constructor(typeof(ZDOMan), new[] { typeof(int) });
         foreach ((MethodBase target, string hook, HarmonyPatchType kind) in new (MethodBase, string, HarmonyPatchType)[] {
-            (Own(nameof(LogoutPostfix)), "LogoutRequest", HarmonyPatchType.Prefix), (Own(nameof(PinLoad)), "BeforePinLoad", HarmonyPatchType.Prefix),
+            (Own(nameof(LogoutPostfix)), "LogoutRequest", HarmonyPatchType.Prefix), (load, "BeforePinLoad", HarmonyPatchType.Prefix),
             (Own(nameof(Flush)), "CanFlush", HarmonyPatchType.Prefix), (save, "BeforeSave", HarmonyPatchType.Prefix),
             (shutdown, "AfterShutdown", HarmonyPatchType.Postfix), (world, "BeforeSession", HarmonyPatchType.Prefix) })
             hooks.Add(target, patch, hook, kind);
         List<Action> resets = (List<Action>)Private.Get(patch, "resets");
         resets.Add(() => session.Add("map mod"));
-        foreach ((string name, string method) in new[] { ("hooks", ""), ("logout", nameof(LogoutPostfix)), ("flush", nameof(Flush)), ("forgetPins", nameof(Forget)) })
-            Private.Set(patch, name, name == "hooks" ? hooks : Own(method));
+        Private.Set(patch, "hooks", hooks);
+        Private.Set(patch, "logout", Own(nameof(LogoutPostfix)));
+        Private.Set(patch, "flush", Own(nameof(Flush)));
+        Private.Set(patch, "forgetPins", Own(nameof(Forget)));
         Private.Set(patch, "pending", true);
         session.Clear();
         try
@@ -288,14 +290,14 @@ public class MapTests
             BetterMapSessionPatch.Verify();
             Assert.StartsWith("Map.Session: APPLIED", Assert.Single(host.Of("Map.Session")));
             Player ann = Player.m_localPlayer = new GameObject().AddComponent<Player>(), bob = new GameObject().AddComponent<Player>();
-            Run(Own(nameof(PinLoad)), null);
-            Run(Own(nameof(PinLoad)), null);
+            Run(load, null);
+            Run(load, null);
             Run(save, new PlayerProfile(), bob);
             Run(save, new PlayerProfile(), ann);
             Player.m_localPlayer = bob;
             Run(Own(nameof(Flush)), null);
             Run(save, new PlayerProfile(), ann);
-            Run(Own(nameof(PinLoad)), null);
+            Run(load, null);
             Assert.Equal(new[] { "forget", "flush", "forget" }, session);
 
             session.Clear();
@@ -304,7 +306,7 @@ public class MapTests
             Assert.Empty(session);
             Private.Set(game, "m_shuttingDown", true);
             Run(shutdown, game, true);
-            Run(Own(nameof(PinLoad)), null);
+            Run(load, null);
             world.Invoke(new object[] { 1 });
             Assert.Equal(new[] { "map mod", "persistence", "forget", "map mod", "persistence" }, session);
             Assert.Null(Private.Get(patch, "pinPlayer"));
