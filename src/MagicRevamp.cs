@@ -286,6 +286,8 @@ namespace RenneVio {
 		private const string VendorOwner = MagicRevampInventoryPatch.Guid;
 		private static bool applied;
 		private static Assembly pending;
+		private static MethodInfo removedFrom;
+		private static Patch removed;
 
 		internal static void Prepare(Assembly magic) {
 			if (pending != null || applied) return;
@@ -312,6 +314,7 @@ namespace RenneVio {
 				if (Harmony.GetPatchInfo(target)?.Postfixes.Any(p => p.PatchMethod == postfix) == true)
 					throw new InvalidOperationException("MagicRevamp crosshair postfix remained registered.");
 				applied = true;
+				removedFrom = target; removed = expected;
 				CompatibilityInstaller.Info("MagicRevamp.Hud: APPLIED; the native crosshair retains its own feedback.");
 			} catch (Exception e) {
 				applied = false;
@@ -322,6 +325,7 @@ namespace RenneVio {
 			}
 		}
 
-		internal static void Reset() { pending = null; applied = false; }
+		// Undoing an applied group puts the vendor postfix back, so a later Verify finds it again.
+		internal static void Reset() { pending = null; if (applied) Guard.Restore(removedFrom, removed, HarmonyPatchType.Postfix); applied = false; }
 	}
 }

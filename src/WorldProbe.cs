@@ -315,8 +315,10 @@ internal static class WorldProbe
                 + (ground == null || position.y >= ground.Value - 1f ? ""
                     : " BELOW GROUND by " + Number(ground.Value - position.y) + " m"));
         }
-        if (relevant.Length > CreatureLimit)
-            lines.Add("  (" + (relevant.Length - CreatureLimit) + " farther creatures not listed)");
+        // The looked-at creature is listed wherever it sorts, so it is not counted here.
+        int unlisted = relevant.Skip(CreatureLimit).Count(entry => entry.Creature.GetZDOID() != looked);
+        if (unlisted > 0)
+            lines.Add("  (" + unlisted + " farther creatures not listed)");
         // When the looked-at creature has no instance here, its network object can still show
         // whether this peer knows it and who owns it.
         if (looked.IsNone() || shown) return;

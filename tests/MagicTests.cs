@@ -302,6 +302,8 @@ public class MagicTests : IDisposable
         Assert.Equal(new[] { "other" }, Draw());
 
         MagicRevampHudPatch.Reset();
+        // Reset put the vendor's postfix back; now only another owner registers it.
+        new Harmony(MagicRevampInventoryPatch.Guid).UnpatchSelf();
         new Harmony("tests.other").Patch(crosshair, postfix: vendor);
         Private.Set(typeof(MagicRevampHudPatch), "pending", typeof(MagicTests).Assembly);
         MagicRevampHudPatch.Verify();
