@@ -495,16 +495,16 @@ namespace RenneVio
             foreach (string record in records.Split('|'))
             {
                 string[] part = record.Split(';');
-                long u;
-                int c;
+                long recordWorld;
+                int recordCategory;
                 float x, z;
                 // Each record has the form uid;category;x;z, with records separated by '|'. Only
                 // records for the current world with category 0 to 9 count.
-                if (part.Length == 4 && long.TryParse(part[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out u) && u == uid && int.TryParse(part[1], out c) && c >= 0 && c <= 9 && float.TryParse(part[2], NumberStyles.Float, CultureInfo.InvariantCulture, out x) && float.TryParse(part[3], NumberStyles.Float, CultureInfo.InvariantCulture, out z))
+                if (part.Length == 4 && long.TryParse(part[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out recordWorld) && recordWorld == uid && int.TryParse(part[1], out recordCategory) && recordCategory >= 0 && recordCategory <= 9 && float.TryParse(part[2], NumberStyles.Float, CultureInfo.InvariantCulture, out x) && float.TryParse(part[3], NumberStyles.Float, CultureInfo.InvariantCulture, out z))
                 {
                     float dx = x - position.x, dz = z - position.z;
                     // A squared distance of 0.01 is a radius of 0.1 in x and z.
-                    if (dx * dx + dz * dz <= .01f) matches.Add(c);
+                    if (dx * dx + dz * dz <= .01f) matches.Add(recordCategory);
                 }
             }
             // Exactly one recorded category must sit at this spot, and it must agree with the

@@ -143,7 +143,7 @@ namespace RenneVio
                     // Read at reset time, so a replaced collection is cleared rather than the one
                     // seen at Prepare.
                     object value = field.GetValue(null);
-                    if (value is IDictionary settings) settings.Clear();
+                    if (value is IDictionary dictionary) dictionary.Clear();
                     else ((IList)value).Clear();
                 });
             }

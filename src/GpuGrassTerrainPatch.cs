@@ -64,8 +64,8 @@ namespace RenneVio
             // Every target must carry exactly one prefix from this owner, paired with its own
             // hook. Any mismatch removes all of them.
             if (hooks.Any(hook => {
-                Patches p = Harmony.GetPatchInfo(hook.target);
-                return p?.Prefixes.Count(f => f.owner == Owner && f.PatchMethod == hook.hook) != 1;
+                Patches info = Harmony.GetPatchInfo(hook.target);
+                return info?.Prefixes.Count(p => p.owner == Owner && p.PatchMethod == hook.hook) != 1;
             })) { new Harmony(Owner).UnpatchSelf(); CompatibilityInstaller.Error("Grass.ColliderGround: NOT APPLIED; provider hooks did not register exactly once; vendor behavior retained."); return; }
             CompatibilityInstaller.Info("Grass.ColliderGround: APPLIED; grass uses the ground collider with HearthBelow, retains GPU drawing, and keeps VCP's game-build hooks when installed.");
         }

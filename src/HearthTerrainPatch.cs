@@ -421,10 +421,10 @@ namespace RenneVio
                 // Every original return becomes a jump to the shared test, with the original bool
                 // still on the stack. Ordinary carves keep that value. For repairs it is popped
                 // and replaced.
-                foreach (CodeInstruction i in code.Where(i => i.opcode == OpCodes.Ret))
+                foreach (CodeInstruction exit in code.Where(i => i.opcode == OpCodes.Ret))
                 {
-                    i.opcode = OpCodes.Br;
-                    i.operand = faithful;
+                    exit.opcode = OpCodes.Br;
+                    exit.operand = faithful;
                 }
                 List<CodeInstruction> test = IsRepair(OpCodes.Beq, repair);
                 test[0].labels.Add(faithful);

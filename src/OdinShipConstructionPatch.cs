@@ -103,9 +103,9 @@ namespace RenneVio
                 // Mesh bounds are local to the pole, as is the collider; bounds centred at (0,
                 // 1.5, 0) with size (0.2, 3, 0.2) give a box of those values.
                 Bounds bounds = support.sharedMesh.bounds;
-                BoxCollider c = support.gameObject.AddComponent<BoxCollider>();
-                c.center = bounds.center;
-                c.size = bounds.size;
+                BoxCollider collider = support.gameObject.AddComponent<BoxCollider>();
+                collider.center = bounds.center;
+                collider.size = bounds.size;
             }
         }
 

@@ -55,11 +55,11 @@ namespace RenneVio
             // Verify acts at most once per Prepare.
             if (!pending) return;
             pending = false;
-            var u = Harmony.GetPatchInfo(update);
+            var info = Harmony.GetPatchInfo(update);
             // Each hook must be registered exactly once under this owner; anything else removes
             // every patch of this owner and resets the state.
-            if (u != null && u.Prefixes.Count(p => p.owner == Owner && p.PatchMethod == Hook("Begin")) == 1 &&
-                u.Finalizers.Count(p => p.owner == Owner && p.PatchMethod == Hook("End")) == 1 &&
+            if (info != null && info.Prefixes.Count(p => p.owner == Owner && p.PatchMethod == Hook("Begin")) == 1 &&
+                info.Finalizers.Count(p => p.owner == Owner && p.PatchMethod == Hook("End")) == 1 &&
                 Harmony.GetPatchInfo(ghost)?.Prefixes.Count(p => p.owner == Owner && p.PatchMethod == Hook("Scale")) == 1)
                 CompatibilityInstaller.Info("PlantEasily.GridCost: APPLIED; grid placement checks every ingredient of a multi-ingredient recipe.");
             else

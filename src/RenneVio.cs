@@ -48,10 +48,10 @@ namespace RenneVio {
             timer = AccessTools.DeclaredField(owner, "m_timer");
             if (timer == null || !timer.IsStatic || timer.FieldType != typeof(float))
                 throw new MissingFieldException(owner.FullName, "m_timer");
-            interval = Guard.Method(main, "get_UpdateInterval", typeof(float));
-            enabled = Guard.Method(main, "get_Enabled", typeof(bool));
+            intervalGetter = Guard.Method(main, "get_UpdateInterval", typeof(float));
+            enabledGetter = Guard.Method(main, "get_Enabled", typeof(bool));
             updateInterval = (Func<float>)Delegate.CreateDelegate(
-                typeof(Func<float>), interval);
+                typeof(Func<float>), intervalGetter);
             effects.Patch(vendorTick);
         }
 
@@ -78,11 +78,11 @@ namespace RenneVio {
                     int at = ILMatch.Unique(code, i => ILMatch.Shape(code, i,
                         ILMatch.Loads(timer), ILMatch.Is(OpCodes.Ldarg_1),
                         ILMatch.Is(OpCodes.Add), StoresTimer,
-                        ILMatch.Loads(timer), ILMatch.Calls(interval),
+                        ILMatch.Loads(timer), ILMatch.Calls(intervalGetter),
                         ILMatch.Is(OpCodes.Clt), ILMatch.IsStore(2),
                         ILMatch.IsLoad(2), ILMatch.Is(OpCodes.Brfalse),
                         ILMatch.Is(OpCodes.Br), LoadsZero, StoresTimer,
-                        ILMatch.Calls(enabled)));
+                        ILMatch.Calls(enabledGetter)));
                     if (at < 0 || !ILMatch.Locals(__originalMethod, 7,
                         (2, typeof(bool)))) return false;
                     if (code.Count(i => i.LoadsField(timer)) != 2 ||
@@ -142,19 +142,19 @@ namespace RenneVio {
         internal static void VerifyCart() {
             if (!cartPending) return;
             cartPending = false;
-            Harmony h = new Harmony(CartOwner);
+            Harmony harmony = new Harmony(CartOwner);
             try {
                 Guard.Sole(cart, vendorCart, Guid, HarmonyPatchType.Prefix);
                 Guard.Sole(cart, hauling, Impact, HarmonyPatchType.Prefix);
-                h.Patch(cart, new HarmonyMethod(order) {
+                harmony.Patch(cart, new HarmonyMethod(order) {
                     after = new[] { Guid }, before = new[] { Impact } });
-                Patches p = Harmony.GetPatchInfo(cart);
-                if (p.Prefixes.Count(v => v.owner == CartOwner &&
-                    v.PatchMethod == order) != 1)
+                Patches info = Harmony.GetPatchInfo(cart);
+                if (info.Prefixes.Count(patch => patch.owner == CartOwner &&
+                    patch.PatchMethod == order) != 1)
                     throw new NotSupportedException(
                         "The cart ordering prefix is not registered exactly once.");
                 List<MethodInfo> sorted =
-                    PatchProcessor.GetSortedPatchMethods(cart, p.Prefixes.ToArray());
+                    PatchProcessor.GetSortedPatchMethods(cart, info.Prefixes.ToArray());
                 if (sorted.IndexOf(vendorCart) < 0 || sorted.IndexOf(hauling) < 0 ||
                     sorted.IndexOf(vendorCart) >= sorted.IndexOf(hauling))
                     throw new NotSupportedException(
@@ -162,7 +162,7 @@ namespace RenneVio {
                 CompatibilityInstaller.Info("UsefulPaths.Cart: APPLIED; path mass " +
                     "is calculated before the Hauling reduction.");
             } catch (Exception ex) {
-                h.UnpatchSelf();
+                harmony.UnpatchSelf();
                 CompatibilityInstaller.Error(
                     "UsefulPaths.Cart: NOT APPLIED; vendor behavior retained. " + ex);
             }
@@ -171,7 +171,7 @@ namespace RenneVio {
         private static void OrderCart() {}
         private static FieldInfo timer = null;
         private static MethodInfo tick = null, vendorTick = null;
-        private static MethodInfo interval = null, enabled = null;
+        private static MethodInfo intervalGetter = null, enabledGetter = null;
         private static Func<float> updateInterval = null;
         private static MethodInfo cart = null, vendorCart = null, hauling = null;
         private static readonly string[] gameBuilds = new[] {
@@ -299,18 +299,18 @@ namespace RenneVio {
         internal static void Verify() {
             if (!pending) return;
             pending = false;
-            Harmony h = new Harmony(Owner);
+            Harmony harmony = new Harmony(Owner);
             try {
                 Guard.Sole(target, vpoPrefix, VpoGuid, HarmonyPatchType.Prefix);
                 Guard.Sole(target, zenPrefix, ZenGuid, HarmonyPatchType.Prefix);
-                h.Patch(target, new HarmonyMethod(order) {
+                harmony.Patch(target, new HarmonyMethod(order) {
                     after = new[] { ZenGuid }, before = new[] { VpoGuid } });
-                Patches p = Harmony.GetPatchInfo(target);
-                if (p.Prefixes.Count(v => v.owner == Owner && v.PatchMethod == order) != 1)
+                Patches info = Harmony.GetPatchInfo(target);
+                if (info.Prefixes.Count(patch => patch.owner == Owner && patch.PatchMethod == order) != 1)
                     throw new NotSupportedException(
                         "The animation ordering prefix is not registered exactly once.");
                 List<MethodInfo> sorted = PatchProcessor.GetSortedPatchMethods(target,
-                    p.Prefixes.ToArray());
+                    info.Prefixes.ToArray());
                 if (sorted.IndexOf(zenPrefix) < 0 || sorted.IndexOf(vpoPrefix) < 0 ||
                     sorted.IndexOf(zenPrefix) >= sorted.IndexOf(vpoPrefix))
                     throw new NotSupportedException(
@@ -318,7 +318,7 @@ namespace RenneVio {
                 CompatibilityInstaller.Info(
                     "VPO.Animation: APPLIED; animation changes reach the VPO cache in order.");
             } catch (Exception ex) {
-                h.UnpatchSelf();
+                harmony.UnpatchSelf();
                 CompatibilityInstaller.Error(
                     "VPO.Animation: NOT APPLIED; vendor hooks retained. " + ex);
             }

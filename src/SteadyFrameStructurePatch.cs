@@ -137,15 +137,15 @@ namespace RenneVio
                     "SteadyFrame.Structures: VPO object management is inactive; native collector retained.");
                 return;
             }
-            Patches method = Harmony.GetPatchInfo(target);
+            Patches info = Harmony.GetPatchInfo(target);
             // Applied only if the transpiler really ran and matched, and this owner holds exactly
             // that one transpiler and no other patch kind on the target.
-            if (vpoActive != 1 || !rewritten || method == null ||
-                method.Transpilers.Count(p =>
+            if (vpoActive != 1 || !rewritten || info == null ||
+                info.Transpilers.Count(p =>
                     p.owner == Owner && p.PatchMethod == rewrite) != 1 ||
-                method.Prefixes.Concat(method.Postfixes).Concat(method.Finalizers)
-                      .Concat(method.ILManipulators).Any(p => p.owner == Owner) ||
-                method.Transpilers.Count(p => p.owner == Owner) != 1)
+                info.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers)
+                      .Concat(info.ILManipulators).Any(p => p.owner == Owner) ||
+                info.Transpilers.Count(p => p.owner == Owner) != 1)
             {
                 new Harmony(Owner).UnpatchSelf();
                 CompatibilityInstaller.Error(
@@ -242,10 +242,10 @@ namespace RenneVio
             // QueuedNearObjects; nop; nop; nop; stloc queueLocal. Nops keep the instruction count,
             // so the collection index stays valid.
             code[pendingLoad].operand = queueField;
-            foreach (CodeInstruction nave in code.Skip(pendingLoad + 1).Take(3))
+            foreach (CodeInstruction read in code.Skip(pendingLoad + 1).Take(3))
             {
-                nave.opcode = OpCodes.Nop;
-                nave.operand = null;
+                read.opcode = OpCodes.Nop;
+                read.operand = null;
             }
             // Current now yields a QueuedZDO, so its ZDO field is loaded before stloc.3. This is
             // done last because the insert shifts later indices.

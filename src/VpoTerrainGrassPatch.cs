@@ -60,13 +60,13 @@ namespace RenneVio
         {
             if (!pending) return;
             pending = false;
-            Harmony controller = new Harmony(Owner);
+            Harmony harmony = new Harmony(Owner);
             Patches collisionInfo = Harmony.GetPatchInfo(collision);
             // Without VPO's collision prefix, nothing it installs runs for RebuildCollisionMesh,
             // so this hook is removed rather than kept.
             if (collisionInfo == null || !collisionInfo.Prefixes.Any(p => p.PatchMethod == collisionPrefix))
             {
-                controller.UnpatchSelf();
+                harmony.UnpatchSelf();
                 CompatibilityInstaller.Info($"{Name}: VPO threaded terrain collision is inactive; inactive.");
                 return;
             }
@@ -81,7 +81,7 @@ namespace RenneVio
             }
             catch (Exception error)
             {
-                controller.UnpatchSelf();
+                harmony.UnpatchSelf();
                 CompatibilityInstaller.Error($"{Name}: NOT APPLIED; terrain readiness hooks did not match. {error}");
             }
         }
