@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
-using HarmonyX = HarmonyLib.Harmony;
 using BepInEx.Bootstrap;
 using static BepInEx.Bootstrap.Chainloader;
 
@@ -70,7 +69,7 @@ namespace RenneVio
             if (!pending) return;
             // Cleared first so a failed attempt is not retried on a later call.
             pending = false;
-            var harmony = new HarmonyX(Owner);
+            var harmony = new Harmony(Owner);
             try
             {
                 Guard.Sole(contains, vendorContains, Guid, HarmonyPatchType.Postfix); Guard.Sole(ammo, vendorAmmo, Guid, HarmonyPatchType.Postfix);
@@ -83,7 +82,7 @@ namespace RenneVio
                 foreach (var (method, hook) in hooks) harmony.Patch(method, prefix: hook);
                 foreach (var (method, hook) in hooks)
                 {
-                    var info = HarmonyX.GetPatchInfo(method);
+                    var info = Harmony.GetPatchInfo(method);
                     // Exactly one prefix from this owner, the expected one, and no other patch
                     // kind under it; anything else rolls back.
                     if (info == null || info.Prefixes.Count(p => p.owner == Owner
@@ -117,7 +116,7 @@ namespace RenneVio
         {
             // Cleared before unpatching so a prefix that survives a failed unpatch passes through.
             pending = enabled = false;
-            new HarmonyX(Owner).UnpatchSelf();
+            new Harmony(Owner).UnpatchSelf();
         }
 
         private static bool PlayerInventory(Inventory inventory, out Player player)

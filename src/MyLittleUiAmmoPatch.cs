@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
-using HarmonyX = HarmonyLib.Harmony;
 using TMPro;
 using UnityEngine;
 using static BepInEx.Bootstrap.Chainloader;
@@ -50,7 +49,7 @@ namespace RenneVio
             // Cleared so Verify sees only the outcome of the transpiler run by the Patch call
             // below.
             rewritten = null;
-            new HarmonyX(Owner).Patch(target, transpiler: Guard.Hook(typeof(MyLittleUiAmmoPatch), nameof(Rewrite)));
+            new Harmony(Owner).Patch(target, transpiler: Guard.Hook(typeof(MyLittleUiAmmoPatch), nameof(Rewrite)));
             pending = true; CompatibilityInstaller.Info("MyLittleUI.AmmoCount: audited build verified; awaiting transpiler verification.");
         }
         internal static void Verify()
@@ -59,7 +58,7 @@ namespace RenneVio
             pending = false;
             // A transpiler that refused stays registered and returns the original IL, so a false
             // result must also unpatch.
-            var info = rewritten == true ? HarmonyX.GetPatchInfo(target) : null;
+            var info = rewritten == true ? Harmony.GetPatchInfo(target) : null;
             if (info == null || info.Transpilers.Count(p => p.owner == Owner && p.PatchMethod == rewrite) != 1)
             {
                 Reset();
@@ -71,7 +70,7 @@ namespace RenneVio
         }
         internal static void Reset()
         {
-            pending = enabled = false; rewritten = null; new HarmonyX(Owner).UnpatchSelf();
+            pending = enabled = false; rewritten = null; new Harmony(Owner).UnpatchSelf();
         }
         internal static IEnumerable<CodeInstruction> Rewrite(IEnumerable<CodeInstruction> instructions,
             MethodBase __originalMethod)

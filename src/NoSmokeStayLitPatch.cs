@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
-using HarmonyX = HarmonyLib.Harmony;
 using static BepInEx.Bootstrap.Chainloader;
 using Object = UnityEngine.Object;
 
@@ -29,20 +28,20 @@ namespace RenneVio
             Guard.Build(typeof(Fireplace).Assembly, "94998885B103D6E5F5480123EAEE0A093E82AF2DDEEEE37536C15BF555F24F3A", "9F959C0396EC4240D47FCBE5D0D062C428CC627244506DB5EA567F9D77B2B769");
             target = Guard.Method(Guard.Type(assembly, "NoSmokeStayLit.TastyUtils"),
                 "ToggleFireplaceMode", typeof(void), typeof(Fireplace));
-            new HarmonyX(Owner).Patch(target, prefix: Guard.Hook(typeof(NoSmokeStayLitPatch), nameof(Claim)));
+            new Harmony(Owner).Patch(target, prefix: Guard.Hook(typeof(NoSmokeStayLitPatch), nameof(Claim)));
             Guard.Registered(target); pending = true;
         }
         internal static void Verify()
         {
             if (!pending) return;
             pending = false;
-            var info = HarmonyX.GetPatchInfo(target);
+            var info = Harmony.GetPatchInfo(target);
             // Exactly one prefix from this owner, and it must be Claim; otherwise every patch
             // under the owner is removed. No enabled flag exists, so Claim runs whenever it is
             // registered.
             if (info == null || info.Prefixes.Count(p => p.owner == Owner
                     && p.PatchMethod == AccessTools.DeclaredMethod(typeof(NoSmokeStayLitPatch), nameof(Claim))) != 1)
-            { new HarmonyX(Owner).UnpatchSelf(); CompatibilityInstaller.Error("NoSmokeStayLit.Controls: NOT APPLIED; fireplace control hook registration did not match."); return; }
+            { new Harmony(Owner).UnpatchSelf(); CompatibilityInstaller.Error("NoSmokeStayLit.Controls: NOT APPLIED; fireplace control hook registration did not match."); return; }
             CompatibilityInstaller.Info("NoSmokeStayLit.Controls: APPLIED; fireplace mode controls claim ownership before the vendor writes.");
         }
         private static void Claim(Fireplace __0)
