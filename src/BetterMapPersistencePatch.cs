@@ -516,13 +516,12 @@ namespace RenneVio
         /// Types from 18 up, and Icon3, are the types that older automatic pins can carry.
         /// </summary>
         private static bool LegacyType(int type) { return type >= 18 || type == (int)Minimap.PinType.Icon3; }
-        private struct NameCategory { public int category; }
-        private static void AddName(string name, ref NameCategory entry)
+        private static void AddName(string name, int category)
         {
             if (string.IsNullOrEmpty(name)) return;
             HashSet<int> values;
             if (!names.TryGetValue(name, out values)) names[name] = values = new HashSet<int>();
-            values.Add(entry.category);
+            values.Add(category);
         }
         private static void BuildNames()
         {
@@ -538,9 +537,9 @@ namespace RenneVio
                 typeof(GameObject));
             foreach (object rule in rules)
             {
-                NameCategory entry; entry.category = Convert.ToInt32(ruleCategory.GetValue(rule));
-                if (entry.category < 0 || entry.category > 9) continue;
-                AddName((string)token.GetValue(rule), ref entry);
+                int category = Convert.ToInt32(ruleCategory.GetValue(rule));
+                if (category < 0 || category > 9) continue;
+                AddName((string)token.GetValue(rule), category);
                 string[] values = (string[])prefabs.GetValue(rule);
                 if (values != null)
                     foreach (string value in values)
@@ -550,7 +549,7 @@ namespace RenneVio
                         GameObject prefab = (bool)location.GetValue(rule)
                             ? null : ZNetScene.instance.GetPrefab(value);
                         if (prefab != null || (bool)location.GetValue(rule))
-                            AddName((string)derive.Invoke(null, new object[] { rule, prefab }), ref entry);
+                            AddName((string)derive.Invoke(null, new object[] { rule, prefab }), category);
                     }
             }
         }

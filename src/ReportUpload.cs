@@ -289,7 +289,7 @@ namespace RenneVio
         internal static string Redact(string text)
         {
             var roots = new List<(string root, string label)>();
-            void add(string path, string label)
+            void AddRoot(string path, string label)
             {
                 // Roots of three characters or fewer, such as "C:\" or "/", are skipped, because
                 // they would match inside almost every path.
@@ -298,12 +298,12 @@ namespace RenneVio
             }
             try
             {
-                add(ChestDiagnostics.Directory, "<diagnostics>");
-                add(Paths.BepInExRootPath, "<BepInEx>");
-                add(Paths.GameRootPath, "<game>");
+                AddRoot(ChestDiagnostics.Directory, "<diagnostics>");
+                AddRoot(Paths.BepInExRootPath, "<BepInEx>");
+                AddRoot(Paths.GameRootPath, "<game>");
             }
             catch (Exception ex) when (ex is ArgumentException || ex is NullReferenceException) { }
-            add(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "<home>");
+            AddRoot(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "<home>");
 
             // Longest root first, so a root nested inside another, such as a BepInEx folder under
             // the game folder, gets its own label before the shorter root swallows its prefix.
