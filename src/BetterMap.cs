@@ -116,10 +116,7 @@ internal sealed class BetterMapHooks
 
   internal BetterMapHooks(string owner) => this.owner = owner;
 
-  /// <summary>
-  /// 400 is Harmony's normal priority.
-  /// </summary>
-  internal void Add(MethodBase target, Type patch, string name, HarmonyPatchType kind, int priority = 400)
+  internal void Add(MethodBase target, Type patch, string name, HarmonyPatchType kind, int priority = Priority.Normal)
   {
     var hook = Guard.Hook(patch, name, priority);
     hooks.Add((target, hook.method, kind));

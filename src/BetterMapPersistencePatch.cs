@@ -74,13 +74,13 @@ namespace RenneVio
             foreach (string name in new[] { "GetMapData", "GetSharedMapData" })
                 Add(Guard.Method(typeof(Minimap), name, typeof(byte[]),
                     name == "GetMapData" ? Type.EmptyTypes : new[] { typeof(byte[]) }),
-                    "Save", HarmonyPatchType.Postfix, 0);
+                    "Save", HarmonyPatchType.Postfix, Priority.Last);
             foreach (string name in new[] { "SetMapData", "AddSharedMapData" })
             {
                 MethodInfo method = Guard.Method(typeof(Minimap), name,
                     name == "SetMapData" ? typeof(void) : typeof(bool), typeof(byte[]));
-                Add(method, "BeginLoad", HarmonyPatchType.Prefix, 800);
-                Add(method, "EndLoad", HarmonyPatchType.Postfix, 0);
+                Add(method, "BeginLoad", HarmonyPatchType.Prefix, Priority.First);
+                Add(method, "EndLoad", HarmonyPatchType.Postfix, Priority.Last);
                 Add(method, "FinishLoad", HarmonyPatchType.Finalizer, 400);
             }
             MethodInfo addPin = typeof(Minimap).GetMethods().Single(m =>
@@ -104,7 +104,7 @@ namespace RenneVio
                 api.Method("Pins.AutoPins", "Place", typeof(void), api.Rule, typeof(ZNetView), typeof(Vector3)),
                 api.Method("Pins.AutoPins", "Portal", typeof(void), typeof(ZDO), typeof(Vector3), typeof(float), typeof(float)) })
             {
-                Add(method, "BeginPlacement", HarmonyPatchType.Prefix, 0);
+                Add(method, "BeginPlacement", HarmonyPatchType.Prefix, Priority.Last);
                 Add(method, "EndPlacement", HarmonyPatchType.Finalizer, 400);
             }
             vendorRestore = api.Method("Pins.AutoPins", "Restore", typeof(void), Type.EmptyTypes);
@@ -112,7 +112,7 @@ namespace RenneVio
             pending = true;
         }
         private static void Add(MethodBase target, string name, HarmonyPatchType kind,
-            int priority = 400)
+            int priority = Priority.Normal)
         { hooks.Add(target, typeof(BetterMapPersistencePatch), name, kind, priority); }
         internal static void Verify()
         {

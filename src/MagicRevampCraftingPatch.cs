@@ -57,7 +57,7 @@ namespace RenneVio {
         rewritten = false;
         // Open runs before other prefixes (priority 800) so the scope exists before Capture fires.
         // The finalizer runs even when AddItem throws, so the scope is always popped.
-        harmony.Patch(add, Guard.Hook(typeof(MagicRevampCraftingPatch), nameof(Open), 800), null, Guard.Hook(typeof(MagicRevampCraftingPatch), nameof(Rewrite), 400), Guard.Hook(typeof(MagicRevampCraftingPatch), nameof(Finish), 0));
+        harmony.Patch(add, Guard.Hook(typeof(MagicRevampCraftingPatch), nameof(Open), Priority.First), null, Guard.Hook(typeof(MagicRevampCraftingPatch), nameof(Rewrite), Priority.Normal), Guard.Hook(typeof(MagicRevampCraftingPatch), nameof(Finish), Priority.Last));
         // Returning false from this prefix skips the vendor postfix, so its own output handling
         // does not also run.
         harmony.Patch(vendor, Guard.Hook(typeof(MagicRevampCraftingPatch), nameof(Suppress), 400));

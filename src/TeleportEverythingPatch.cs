@@ -39,7 +39,7 @@ internal static class TeleportEverythingPatch
         panelOpen = (Func<bool>)Delegate.CreateDelegate(typeof(Func<bool>),
             Guard.Method(Guard.Type(assembly, "TeleportEverything.ConfigurationUi.ConfigurationPanel"), "get_IsOpen", typeof(bool)));
         target = Guard.Method(typeof(Player), "TakeInput", typeof(bool));
-        new Harmony(Owner).Patch(target, postfix: Guard.Hook(typeof(TeleportEverythingPatch), nameof(BlockInput), 0));
+        new Harmony(Owner).Patch(target, postfix: Guard.Hook(typeof(TeleportEverythingPatch), nameof(BlockInput), Priority.Last));
         Guard.Registered(target);
         // Set only after the patch is in place, so Verify has nothing to check if an earlier step
         // returned or threw.
