@@ -55,7 +55,7 @@ namespace RenneVio
             pending = false;
             // Fails unless this attempt matched and exactly one Rewrite from this owner is
             // registered. Missing patch info yields null, which is not 1.
-            if (rewritten != true || HarmonyLib.Harmony.GetPatchInfo(target)?.Transpilers.Count(p => p.owner == Owner && p.PatchMethod == rewrite) != 1)
+            if (rewritten != true || Harmony.GetPatchInfo(target)?.Transpilers.Count(p => p.owner == Owner && p.PatchMethod == rewrite) != 1)
             {
                 // Removes every patch under Owner, leaving the postfix as the mod ships it.
                 new Harmony(Owner).UnpatchSelf();

@@ -18,8 +18,8 @@ namespace RenneVio
     {
         internal const string Guid = "Azumatt.AzuAntiArthriticCrafting";
         internal const string Owner = "RenneVio.Crafting.ForgeOfPotential";
-        private static readonly System.Reflection.FieldInfo upgraderDuration = AccessTools.Field(typeof(InventoryGui), "m_upgraderDuration");
-        private static readonly System.Reflection.FieldInfo upgraderPerLevel = AccessTools.Field(typeof(InventoryGui), "m_upgraderDurationPerLevel");
+        private static readonly FieldInfo upgraderDuration = AccessTools.Field(typeof(InventoryGui), "m_upgraderDuration");
+        private static readonly FieldInfo upgraderPerLevel = AccessTools.Field(typeof(InventoryGui), "m_upgraderDurationPerLevel");
         private static readonly MethodInfo rewrite = AccessTools.DeclaredMethod(typeof(ForgeCraftingPatch), nameof(Rewrite));
         private static readonly MethodInfo hook = AccessTools.DeclaredMethod(typeof(ForgeCraftingPatch), nameof(Duration));
         private static ConfigEntry<bool> forgeSpeed;

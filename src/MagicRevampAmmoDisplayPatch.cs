@@ -43,12 +43,12 @@ namespace RenneVio
             if (target.IsStatic || currentAmmo.IsStatic || count.IsStatic
                 || shared.FieldType != typeof(ItemDrop.ItemData.SharedData)
                 || name.FieldType != typeof(string) || !ILMatch.Locals(target, 13,
-                    new ValueTuple<int, Type>(0, typeof(Inventory)),
-                    new ValueTuple<int, Type>(1, typeof(ItemDrop.ItemData)),
-                    new ValueTuple<int, Type>(2, typeof(int)),
-                    new ValueTuple<int, Type>(5, typeof(ItemDrop.ItemData)),
-                    new ValueTuple<int, Type>(7, typeof(int))))
-            { throw new System.NotSupportedException("MyLittleUI ammo count target shape changed."); }
+                    (0, typeof(Inventory)),
+                    (1, typeof(ItemDrop.ItemData)),
+                    (2, typeof(int)),
+                    (5, typeof(ItemDrop.ItemData)),
+                    (7, typeof(int))))
+            { throw new NotSupportedException("MyLittleUI ammo count target shape changed."); }
             pending = true;
             CompatibilityInstaller.Info("MagicRevamp.AmmoDisplay: audited builds verified; awaiting inventory and ammo display hooks.");
         }
@@ -60,7 +60,7 @@ namespace RenneVio
             Harmony harmony = new Harmony(Owner);
             try
             {
-                if (!MagicRevampInventoryPatch.Ready) { throw new System.NotSupportedException("MagicRevamp inventory queries are not applied."); }
+                if (!MagicRevampInventoryPatch.Ready) { throw new NotSupportedException("MagicRevamp inventory queries are not applied."); }
                 rewritten = lost = false;
                 harmony.Patch(target,
                     transpiler: new HarmonyMethod(rewrite) { after = new[] { "RenneVio.MyLittleUI.AmmoCount" } });
@@ -69,7 +69,7 @@ namespace RenneVio
                 if (!rewritten || mine.Length != 1 || mine[0].PatchMethod != rewrite
                     || !mine[0].after.Contains("RenneVio.MyLittleUI.AmmoCount")
                     || !MagicRevampInventoryPatch.Ready)
-                { throw new System.NotSupportedException("The ammo count rewrite or its inventory dependency did not verify."); }
+                { throw new NotSupportedException("The ammo count rewrite or its inventory dependency did not verify."); }
                 enabled = true;
                 CompatibilityInstaller.Info("MagicRevamp.AmmoDisplay: APPLIED; the selected spell count uses its inventory.");
             }

@@ -132,7 +132,7 @@ namespace RenneVio {
       if (before.Any((pair) => !after.Contains(pair.Key) || pair.Key.m_stack < pair.Value)) { CompatibilityInstaller.Error("MagicRevamp.Crafting: inventory changed while adding " + scope.Name + "; spellbook transfer skipped."); return; }
       // Per-object growth, where a new stack counts from 0. Example: before {A:3}, after {A:5,
       // B:2} gives {A:2, B:2}.
-      var delta = after.Select((item) => new { Item = item, Count = item.m_stack - (before.TryGetValue(item, out var previous) ? previous : 0) }).Where((pair) => pair.Count > 0).Select((pair) => new ValueTuple<ItemDrop.ItemData, int>(pair.Item, pair.Count)).ToList();
+      var delta = after.Select((item) => new { Item = item, Count = item.m_stack - (before.TryGetValue(item, out var previous) ? previous : 0) }).Where((pair) => pair.Count > 0).Select((pair) => (pair.Item, pair.Count)).ToList();
       // Every credited stack must match the result's name, quality and world level. If the result
       // itself grew, it must be wholly new. The total may not exceed the requested amount.
       if (delta.Any((pair) => pair.Item1.m_shared.m_name != result.m_shared.m_name || pair.Item1.m_quality != result.m_quality || pair.Item1.m_worldLevel != result.m_worldLevel || (pair.Item1 == result && pair.Item2 != result.m_stack)) || delta.Sum((pair) => pair.Item2) > scope.Requested) { CompatibilityInstaller.Error("MagicRevamp.Crafting: output credits for " + scope.Name + " are ambiguous; spellbook transfer skipped."); return; }

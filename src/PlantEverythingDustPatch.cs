@@ -7,6 +7,7 @@
  */
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
@@ -56,7 +57,7 @@ namespace RenneVio
             // StripDust reads this field with a null instance and enumerates it, so it must be
             // static and typed exactly as a List of PieceDB; anything else throws here, before any
             // patch is applied.
-            if (pieces == null || !pieces.IsStatic || pieces.FieldType != typeof(System.Collections.Generic.List<>).MakeGenericType(member))
+            if (pieces == null || !pieces.IsStatic || pieces.FieldType != typeof(List<>).MakeGenericType(member))
                 throw new MissingFieldException("Advize_PlantEverything.StaticMembers", "pieceRefs");
 
             target = Guard.Method(Guard.Type(assembly, "Advize_PlantEverything.PluginInitUtils"), "InitPieces", typeof(void));

@@ -100,7 +100,7 @@ internal static class PrecisionTerrainPatch
     {
         // limitMatched is set by RewriteLimits during patching. Exactly one LimitOwner transpiler
         // must be registered on the raise method.
-        if (limitPending) { limitPending = false; limitEnabled = limitMatched && HarmonyLib.Harmony.GetPatchInfo(raise)?.Transpilers.Count(p => p.owner == LimitOwner) == 1;
+        if (limitPending) { limitPending = false; limitEnabled = limitMatched && Harmony.GetPatchInfo(raise)?.Transpilers.Count(p => p.owner == LimitOwner) == 1;
             if (limitEnabled) CompatibilityInstaller.Info("Terrain.PrecisionLimits: APPLIED; precision raising uses Heightmap Unlimited JvL limits.");
             else { new Harmony(LimitOwner).UnpatchSelf(); CompatibilityInstaller.Error("Terrain.PrecisionLimits: NOT APPLIED; precision raise IL or registration changed."); } }
         if (!fillPending) return;
@@ -113,7 +113,7 @@ internal static class PrecisionTerrainPatch
 
     private static bool Registered(MethodBase method)
     {
-        var info = HarmonyLib.Harmony.GetPatchInfo(method);
+        var info = Harmony.GetPatchInfo(method);
         // The three HearthBelow targets get only a transpiler, while the two precision methods
         // also get Begin and End.
         var expected = method == voxelRaise || method == voxelSmooth || method == hearthAwake ? 0 : 1;
