@@ -124,9 +124,8 @@ internal static class FarLandsRenderingPatch {
         // Every target must carry exactly one patch from this owner, of the recorded kind and
         // method. Any mismatch or any unmatched rewrite reverts everything.
         if (!hooks.All(hook => Harmony.GetPatchInfo(hook.target) is {} patches &&
-                Enumerable.ToArray(Enumerable.Where(
-                    patches.Prefixes.Concat(patches.Postfixes).Concat(patches.Transpilers),
-                    p => p.owner == Owner)) is { Length: 1 } owned &&
+                patches.Prefixes.Concat(patches.Postfixes).Concat(patches.Transpilers)
+                    .Where(p => p.owner == Owner).ToArray() is { Length: 1 } owned &&
                 (hook.kind == HarmonyPatchType.Prefix ? patches.Prefixes :
                     hook.kind == HarmonyPatchType.Postfix ? patches.Postfixes :
                     patches.Transpilers).Count(p => p.owner == Owner && p.PatchMethod == hook.hook) == 1) ||

@@ -765,7 +765,7 @@ namespace RenneVio
         /// division. With width 64 and scale 1, vertex 0 lies 32 units before the centre.
         /// </summary>
         private static Vector3 VertexPosition(Heightmap map, int x, int z) =>
-            (Vector3)map.transform.position + new Vector3((x - map.m_width / 2) * map.m_scale, 0f, (z - map.m_width / 2) * map.m_scale);
+            map.transform.position + new Vector3((x - map.m_width / 2) * map.m_scale, 0f, (z - map.m_width / 2) * map.m_scale);
 
         private static bool Queue(TerrainComp comp, int x, int z, float floor, float target, float surface)
         {
