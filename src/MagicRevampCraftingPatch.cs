@@ -135,30 +135,30 @@ namespace RenneVio {
       var delta = after.Select((item) => new { Item = item, Count = item.m_stack - (before.TryGetValue(item, out var previous) ? previous : 0) }).Where((pair) => pair.Count > 0).Select((pair) => (pair.Item, pair.Count)).ToList();
       // Every credited stack must match the result's name, quality and world level. If the result
       // itself grew, it must be wholly new. The total may not exceed the requested amount.
-      if (delta.Any((pair) => pair.Item1.m_shared.m_name != result.m_shared.m_name || pair.Item1.m_quality != result.m_quality || pair.Item1.m_worldLevel != result.m_worldLevel || (pair.Item1 == result && pair.Item2 != result.m_stack)) || delta.Sum((pair) => pair.Item2) > scope.Requested) { CompatibilityInstaller.Error("MagicRevamp.Crafting: output credits for " + scope.Name + " are ambiguous; spellbook transfer skipped."); return; }
+      if (delta.Any((pair) => pair.Item.m_shared.m_name != result.m_shared.m_name || pair.Item.m_quality != result.m_quality || pair.Item.m_worldLevel != result.m_worldLevel || (pair.Item == result && pair.Count != result.m_stack)) || delta.Sum((pair) => pair.Count) > scope.Requested) { CompatibilityInstaller.Error("MagicRevamp.Crafting: output credits for " + scope.Name + " are ambiguous; spellbook transfer skipped."); return; }
       // The caller keeps the returned object, so its count is put back afterwards.
       int stack = result.m_stack;
       try {
         // True sorts first, so the returned stack is handled before the others.
-        foreach (var output in delta.OrderByDescending(pair => pair.Item1 == result)) {
-          bool reserved = output.Item1 == result; int remaining = output.Item2;
+        foreach (var output in delta.OrderByDescending(pair => pair.Item == result)) {
+          bool reserved = output.Item == result; int remaining = output.Count;
           try {
             // First fill compatible stacks.
             foreach (var slot in book.GetAllItems().ToList()) {
               if (remaining == 0) break;
-              if (slot.m_quality != output.Item1.m_quality || !slot.IsSameType(output.Item1)) continue;
+              if (slot.m_quality != output.Item.m_quality || !slot.IsSameType(output.Item)) continue;
               int free = slot.m_shared.m_maxStackSize - slot.m_stack;
               if (free <= 0) continue;
-              int count = Math.Min(remaining, free); var slice = Slice(output.Item1, count);
+              int count = Math.Min(remaining, free); var slice = Slice(output.Item, count);
               // Skips book stacks whose stored data differs from the incoming slice, so merging
               // never blends distinct item data.
               if (!SameStored(slot.Clone(), slice)) continue;
-              remaining -= Move(source, book, output.Item1, slice, count, slot.m_gridPos);
+              remaining -= Move(source, book, output.Item, slice, count, slot.m_gridPos);
             }
             while (remaining > 0) {
               // A column of -1 means the book has no empty cell.
               Vector2i position = EmptySlot(book); if (position.x < 0) break;
-              var slice = Slice(output.Item1, remaining); int moved = Move(source, book, output.Item1, slice, remaining, position);
+              var slice = Slice(output.Item, remaining); int moved = Move(source, book, output.Item, slice, remaining, position);
               remaining -= moved;
               // A placement into an empty cell should take everything. A partial result means
               // rejection, so the rest stays in the source.
