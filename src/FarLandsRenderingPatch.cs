@@ -19,7 +19,7 @@ internal static class FarLandsRenderingPatch {
         ["749149620CC43ADF048B609DE057D6F8155DF65CE98620C670E0DB02417844E8"] = "1F978C5A5E005E2750D53A601E4CAEDFEF0328D851C55CEC6B6214DE040C0A4E",
         ["B44AA55759C0464ED10B0F1AC1E8FC8C5916A537E1FA1BD47A8B473ADFCFBE29"] = "3F98F7CC06CF5E9C5D4F2AEDA3D4F2C51BA5339F4B440898FAC1A7803F87373A"};
     private static readonly MethodInfo forceOff = AccessTools.PropertySetter(typeof(Renderer), nameof(Renderer.forceRenderingOff));
-    private static readonly MethodInfo visibility = AccessTools.DeclaredMethod(typeof(FarLandsRenderingPatch), nameof(SetHidden));
+    private static readonly MethodInfo setHidden = AccessTools.DeclaredMethod(typeof(FarLandsRenderingPatch), nameof(SetHidden));
     private static readonly List<(MethodInfo target, MethodInfo hook, HarmonyPatchType kind)> hooks = [];
     private static readonly Dictionary<MethodBase, bool> rewrites = [];
     private static readonly Dictionary<Material, Material> sources = [];
@@ -176,7 +176,7 @@ internal static class FarLandsRenderingPatch {
         // SetHidden takes the renderer and the flag in the same stack order as the instance
         // setter, so a static call can replace the virtual call without other changes.
         code[call].opcode = OpCodes.Call;
-        code[call].operand = visibility;
+        code[call].operand = setHidden;
         return code;
     }
 
